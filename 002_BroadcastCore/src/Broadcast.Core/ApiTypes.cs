@@ -2,22 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace Broadcast.Core;
 
-[JsonConverter(typeof(JsonStringEnumConverter<ServiceId>))]
-public enum ServiceId
-{
-    [JsonStringEnumMemberName("broadcast")] Broadcast,
-    [JsonStringEnumMemberName("netflix")] Netflix,
-    [JsonStringEnumMemberName("prime_video")] PrimeVideo,
-    [JsonStringEnumMemberName("disney_plus")] DisneyPlus,
-    [JsonStringEnumMemberName("apple_tv_plus")] AppleTvPlus,
-    [JsonStringEnumMemberName("paramount_plus")] ParamountPlus,
-    [JsonStringEnumMemberName("max")] Max,
-    [JsonStringEnumMemberName("fubotv")] FuboTv,
-    [JsonStringEnumMemberName("hbo_max")] HboMax,
-    [JsonStringEnumMemberName("youtubetv")] YoutubeTv,
-    [JsonStringEnumMemberName("peacock")] Peacock,
-}
-
 [JsonConverter(typeof(JsonStringEnumConverter<TitleType>))]
 public enum TitleType
 {

@@ -23,8 +23,8 @@ public static class ServiceTable
 
     // What each service costs a month, keyed by the service's raw id, with when the price was last checked
     // where that's noted.
-    public static readonly IReadOnlyDictionary<string, (string Text, int? LastChecked)> Prices =
-        new Dictionary<string, (string Text, int? LastChecked)>
+    public static readonly IReadOnlyDictionary<string, (string Monthly, int? TrialDays)> Prices =
+        new Dictionary<string, (string Monthly, int? TrialDays)>
         {
             ["netflix"] = ("$8.99", null), ["max"] = ("$10.99", null), ["hulu"] = ("$12.49", null),
             ["disney_plus"] = ("$12.49", null), ["prime_video"] = ("$8.99", null), ["peacock"] = ("$8.99", null),

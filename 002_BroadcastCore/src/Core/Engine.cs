@@ -16,7 +16,7 @@ public sealed class EngineClient : IEngine
     IEngineTransport? transport;
     EngineState? lastState;
     DeviceCredential? credential;
-    EngineConditions conditions = new(null, OnAc: false, NeedsSignal: true);
+    EngineConditions conditions = new(null, false, true);
     bool stopping;
     int failures;
     bool reconnectScheduled;
@@ -156,7 +156,7 @@ public sealed class EngineClient : IEngine
                         completion.TrySetResult(reply);
                     else
                         completion.TrySetException(
-                            new EngineFailure(reply.Message ?? "That didn't work.", asked: true));
+                            new EngineFailure(reply.Message ?? "That didn't work.", refused: true));
                 }
                 break;
 

@@ -45,7 +45,7 @@ public sealed record MoviePage
                 .Where(r => r.EpisodeIdOrNull is null).Select(r => r.Status)),
             RuntimeSeconds = title.RuntimeSeconds,
             Card = RecordCards.For(page.Mine?.Recordings ?? System.Array.Empty<TitleMine.Recording>(),
-                seriesId: null, queue, title.Service, title.RuntimeSeconds, now ?? DateTimeOffset.Now),
+                episodeId: null, queue, title.Service, title.RuntimeSeconds, now ?? DateTimeOffset.Now),
         };
     }
 

@@ -98,7 +98,7 @@ public static class SearchRows
     public static IReadOnlyList<ResultRow> Films(CollectionPageResponse page, string name, IReadOnlyList<ServiceId> yours) => Sectioned(
         [.. page.Items.Select(c =>
         {
-            var watchable = ServiceFor(c.Availability, yours);
+            var watchable = ServiceFor(new WatchAvailability(c.Services), yours);
             var typeName = TypeName(c.Type);
             return new ResultRow
             {
@@ -109,7 +109,7 @@ public static class SearchRows
                     (c.Type == TitleType.Show ? "Show" : "Movie"),
                     c.Year?.ToString(),
                     watchable?.Name),
-                PosterUrl = c.PosterUrl ?? c.ArtworkUrl,
+                PosterUrl = c.PosterUrl,
                 Pick = new TitlePick.Tmdb(c.TmdbId, c.Type, watchable),
             };
         })],

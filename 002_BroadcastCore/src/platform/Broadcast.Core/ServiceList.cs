@@ -3,7 +3,7 @@ namespace Broadcast.Core;
 /// <summary>
 /// One service in the list, with how it stands to the library.
 /// </summary>
-public sealed record ServiceRow(ServiceId Service, ServiceRow.Kind Status, bool OnThisPC)
+public sealed record ServiceRow(ServiceId Service, ServiceRow.Kind Status, bool SignsInHere = false)
 {
     public enum Kind { Connected, Connect, Reconnect, ComingSoon, Free }
     public (string, bool)? Detail => Status switch

@@ -611,7 +611,7 @@ public sealed class AppModel
 
     /// <summary>Opens the service's sign-in in Chrome through the engine and, once it is signed
     /// in, asks which profile to record from.</summary>
-    public async Task Connect(ServiceId service, ConnectOrigin origin = ConnectOrigin.Window)
+    public async Task Connect(ServiceId service, ConnectOrigin origin = ConnectOrigin.Connect)
     {
         if (!ServiceRows.SignsInHere(service, Me, Supported)) { system.Open(Config.ConnectUrl(service)); return; }
         if (connecting is not null) return;
@@ -645,7 +645,7 @@ public sealed class AppModel
     /// chosen.</summary>
     public void SelectProfile(string name)
     {
-        if (ConnectFlow is not { Stage: ConnectStage.Asked } flow) return;
+        if (ConnectFlow is not { Stage: ConnectStage.ChooseProfile } flow) return;
         if (!flow.Profiles.Any(p => p.Name == name && !p.Locked)) return;
 
         ConnectFlow = flow with { Chosen = name, Error = null };
@@ -654,12 +654,12 @@ public sealed class AppModel
     /// <summary>Record from the chosen profile: the engine saves it, and the flow says connected.</summary>
     public async Task RecordFromChosen()
     {
-        if (ConnectFlow is not ({ Stage: ConnectStage.Asked } flow) || flow.Saving) return;
+        if (ConnectFlow is not ({ Stage: ConnectStage.ChooseProfile } flow) || flow.Saving) return;
         if (flow.Chosen is not { } chosen) return;
 
         ConnectFlow = flow with { Saving = true, Error = null };
         ConnectFlow next;
-        try { await Engine.ChooseProfile(flow.Service, chosen); next = flow with { Stage = ConnectStage.Connected, Saving = false }; }
+        try { await Engine.ChooseProfile(flow.Service, chosen); next = flow with { Stage = ConnectStage.Done, Saving = false }; }
         catch (Exception)
         {
             next = flow with { Saving = false, Error = "Couldn't save the profile. Try again." };
@@ -675,7 +675,7 @@ public sealed class AppModel
         var flow = ConnectFlow;
         if (flow is null) return;
         ConnectFlow = null;
-        if (flow.Origin == ConnectOrigin.Window && !Onboarding) ShowTip = true;
+        if (flow.Origin == ConnectOrigin.Connect && !Onboarding) ShowTip = true;
     }
 
     public void ConfirmSignIn()

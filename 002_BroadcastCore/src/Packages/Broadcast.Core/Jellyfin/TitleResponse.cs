@@ -1,4 +1,3 @@
-using Broadcast.Core.Abstractions;
 
 namespace Broadcast.Core;
 

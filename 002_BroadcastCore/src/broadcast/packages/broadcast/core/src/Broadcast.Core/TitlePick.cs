@@ -28,7 +28,7 @@ public abstract record TitlePick
         _ => new { },
     };
 
-    public sealed record Tmdb(int Id, TitleType Type, ServiceId? On) : TitlePick;
+    public sealed record Tmdb(int Id, TitleType Type, ServiceId? On = null) : TitlePick;
 
     public sealed record List(ServiceId ListService, string ServiceTitleId) : TitlePick;
 }
