@@ -56,4 +56,7 @@ public enum RecorderStatus
 
 	/// <summary>Idle, with nothing signed out.</summary>
 	Ready,
+
+	/// <summary>Nobody is signed in on this PC, so nothing records here.</summary>
+	NotRecording,
 }

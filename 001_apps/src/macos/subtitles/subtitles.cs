@@ -32,9 +32,9 @@ internal sealed class ServiceWindow : AppWindowBase
     private void Render()
     {
         var row = model.ServiceRowList.FirstOrDefault(r => r.Service == service)
-            ?? new ServiceRow(service, ServiceRow.Kind.Disconnected, ServiceRows.SignsInHere(service, model.Me, model.Supported));
+            ?? new ServiceRow(service, ServiceRow.Kind.Connect, ServiceRows.SignsInHere(service, model.Me, model.Supported));
 
-        var ready = row.Status == ServiceRow.Kind.Connected || row.Status == ServiceRow.Kind.Included;
+        var ready = row.Status == ServiceRow.Kind.Connected || row.Status == ServiceRow.Kind.Free;
 
         var panel = new StackPanel { Padding = new Thickness(32, 16, 32, 24) };
 
@@ -58,7 +58,7 @@ internal sealed class ServiceWindow : AppWindowBase
         var action = ServiceWords.Action(row);
         if (action != null)
         {
-            var connect = Ui.Button(action, () => model.Connect(service, ConnectOrigin.User), true, false);
+            var connect = Ui.Button(action, () => model.Connect(service, ConnectOrigin.Connect), true, false);
             connect.Margin = new Thickness(0, 12, 0, 0);
             panel.Children.Add(connect);
         }

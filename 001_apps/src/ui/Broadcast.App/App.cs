@@ -53,7 +53,7 @@ internal sealed class App : Application, IShell, IXamlMetadataProvider
         UnhandledException += (_, e) => Crash.Write("ui", e.Exception, e.Message);
     }
 
-    protected override void OnLaunched(LaunchActivatedEventArgs args)
+    protected override void OnLaunched(Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
     {
         ui = DispatcherQueue.GetForCurrentThread();
 
@@ -109,7 +109,7 @@ internal sealed class App : Application, IShell, IXamlMetadataProvider
         flyout = new FlyoutWindow(model, this);
         CreateTray();
         model.Changed += Changed;
-        new SystemEvents(model, ui).Start();
+        new Platform.SystemEvents(model, ui).Start();
         new Updates(model, values.GetValueOrDefault("BroadcastUpdateURL"), log.Write).Start();
 
         AppInstance.GetCurrent().Activated += (_, e) => UiThread.Run(ui, () => Activated(e, false));

@@ -5,7 +5,7 @@ namespace Broadcast.Core;
 /// </summary>
 public sealed record ServiceRow(ServiceId Service, ServiceRow.Kind Status, bool SignsInHere = false)
 {
-    public enum Kind { Connected, Connect, Reconnect, ComingSoon, Free }
+    public enum Kind { Connected, Connect, Reconnect, ComingSoon, Free, Checking }
     public (string, bool)? Detail => Status switch
     {
         Kind.ComingSoon => Service.PriceLine is { } t ? (t, false) : null,

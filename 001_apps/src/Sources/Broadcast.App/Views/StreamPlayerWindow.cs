@@ -60,7 +60,7 @@ internal sealed class StreamPlayerWindow : AppWindowBase
 
     public string? RecordingId => session?.Request.RecordingId;
 
-    public StreamPlayerWindow(AppModel model) : base(960, 580, persistent: true)
+    public StreamPlayerWindow(AppModel model) : base(960, 580, resizable: true)
     {
         this.model = model;
         ExtendsContentIntoTitleBar = true;

@@ -26,7 +26,7 @@ internal sealed class SettingsWindow : AppWindowBase
 
     const string ChromeDownload = "https://www.google.com/chrome/";
 
-    public SettingsWindow(AppModel model) : base(820, 560, initialMaximized: true)
+    public SettingsWindow(AppModel model) : base(820, 560, resizable: true)
     {
         this.model = model;
 

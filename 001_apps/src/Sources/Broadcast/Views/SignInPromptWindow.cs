@@ -12,7 +12,7 @@ internal sealed class SignInPromptWindow : AppWindowBase
 {
     private readonly AppModel model;
 
-    public SignInPromptWindow(AppModel model) : base(440, 220, enableResize: false)
+    public SignInPromptWindow(AppModel model) : base(440, 220, resizable: false)
     {
         this.model = model;
 
@@ -58,18 +58,18 @@ internal sealed class SignInPromptWindow : AppWindowBase
         }
         var panel = new StackPanel { Spacing = 8, Padding = new Thickness(24, 20, 24, 20) };
         panel.Children.Add(Ui.Line(
-            LogoTiles.Tile(service, large: true),
+            LogoTiles.Tile(service),
             Ui.Text(SignInWords.Title(service), 14, weight: FontWeights.SemiBold)));
         panel.Children.Add(Ui.Line(
-            model.SignInStep is SignInStep.Preparing or SignInStep.Waiting
+            model.SignInStep is SignInStep.SigningIn or SignInStep.Finishing
                 ? Ui.Spinner() : Ui.Icon("\uE783", 14, Palette.Warning),
-            Ui.Text(SignInWords.Detail(service, model.SignInStep ?? SignInStep.Preparing),
+            Ui.Text(SignInWords.Detail(service, model.SignInStep ?? SignInStep.SigningIn),
                     14, Palette.Secondary),
-            gap: 8));
+            spacing: 8));
         var confirm = Ui.Button(
-            model.SignInStep == SignInStep.Confirming ? "Checking…" : "I'm Signed In",
+            model.SignInStep == SignInStep.Checking ? "Checking…" : "I'm Signed In",
             model.ConfirmSignIn, prominent: true);
-        confirm.IsEnabled = model.SignInStep is SignInStep.Waiting or SignInStep.Unconfirmed;
+        confirm.IsEnabled = model.SignInStep is SignInStep.SigningIn or SignInStep.NotSignedInYet;
         var actions = Ui.Row(8, confirm, Ui.Button("Cancel", model.CancelConnect));
         actions.HorizontalAlignment = HorizontalAlignment.Right;
         actions.Margin = new Thickness(0, 8, 0, 0);
@@ -94,7 +94,7 @@ internal sealed class SignInPromptWindow : AppWindowBase
         panel.Children.Add(tile);
 
         Footer footer;
-        if (flow.Stage == ConnectStage.Choosing)
+        if (flow.Stage == ConnectStage.ChooseProfile)
         {
             panel.Children.Add(Centered(Ui.Text(
                 "Choose the Profile We Record From",

@@ -84,7 +84,7 @@ internal sealed class SystemEvents(AppModel model, DispatcherQueue ui)
                 break;
             case Microsoft.Windows.System.Power.SystemSuspendStatus.AutoResume:
             case Microsoft.Windows.System.Power.SystemSuspendStatus.ManualResume:
-                UiThread.Run(ui, model.SystemDidWake);
+                UiThread.Run(ui, () => model.SystemDidWake());
                 Changed();
                 break;
         }

@@ -133,7 +133,7 @@ internal sealed class FlyoutWindow : Window
         ticker.Interval = TimeSpan.FromSeconds(15);
         ticker.Tick += (_, _) =>
         {
-            if (AppWindow.IsVisible && model.Page == PanelPage.Focus && (model.Current != null || model.RecordingNow.Count > 0))
+            if (AppWindow.IsVisible && model.Page == PanelPage.Home && (model.Current != null || model.RecordingNow.Count > 0))
                 Render();
         };
         ticker.Start();
@@ -185,7 +185,7 @@ internal sealed class FlyoutWindow : Window
         ShowFlyout();
     }
 
-    public void ShowFlyout(bool focusSearch = true)
+    public void ShowFlyout(bool center = true)
     {
         focused = false;
         Render();
@@ -193,7 +193,7 @@ internal sealed class FlyoutWindow : Window
         AppWindow.Show(activateWindow: true);
         Activate();
         WindowTools.Foreground(this);
-        if (focusSearch) search.Focus(FocusState.Programmatic);
+        if (center) search.Focus(FocusState.Programmatic);
     }
 
     public void Hide()
@@ -223,7 +223,7 @@ internal sealed class FlyoutWindow : Window
                 return;
             default:
                 if (model.OpenCollection is not null) { model.CloseCollection(); return; }
-                if (model.Query.Length > 0) { model.ClearSearch(returnToFocus: false); return; }
+                if (model.Query.Length > 0) { model.ClearSearch(); return; }
                 Hide();
                 return;
         }
@@ -265,7 +265,7 @@ internal sealed class FlyoutWindow : Window
             body.Children.Clear();
             switch (model.Page)
             {
-                case PanelPage.Search:
+                case PanelPage.Results:
                     RenderResults();
                     break;
                 case PanelPage.Show when model.Show is { } show:
@@ -299,7 +299,7 @@ internal sealed class FlyoutWindow : Window
         var liveColor = model.Status switch
         {
             RecorderStatus.Recording => Palette.Live,
-            RecorderStatus.Paused => Palette.Attention,
+            RecorderStatus.NeedsYou => Palette.Attention,
             _ => Palette.Ready,
         };
         // "Offline" while the connection is gone (PRD 6.5).
@@ -321,8 +321,8 @@ internal sealed class FlyoutWindow : Window
         tabs.Children.Clear();
         // The tabs ride with the masthead and show only on the main page; the
         // other pages take the whole panel (index.html).
-        tabs.Visibility = model.Page == PanelPage.Focus ? Visibility.Visible : Visibility.Collapsed;
-        var tabSpecs = new (PanelTab tab, string title)[] { (PanelTab.Focus, "Now"), (PanelTab.Library, "Library") };
+        tabs.Visibility = model.Page == PanelPage.Home ? Visibility.Visible : Visibility.Collapsed;
+        var tabSpecs = new (PanelTab tab, string title)[] { (PanelTab.Now, "Now"), (PanelTab.Library, "Library") };
         foreach (var (tab, title) in tabSpecs)
         {
             bool selected = model.PanelTab == tab;
@@ -431,7 +431,7 @@ internal sealed class FlyoutWindow : Window
             ? (item.WaitingOnService ?? item.Service) : null;
         UIElement status;
         if (offer is { } service)
-            status = model.Connecting != service ? Ui.Button(item.WaitingOn == "reconnect" ? "Reconnect" : "Connect", () => model.Connect(service, ConnectOrigin.MenuItem), false, true)
+            status = model.Connecting != service ? Ui.Button(item.WaitingOn == "reconnect" ? "Reconnect" : "Connect", () => model.Connect(service, ConnectOrigin.Connect), false, true)
                 : Ui.Spinner("Signing in to " + service.Name);
         else if (Words.Waiting(item) is { } waiting)
             status = Ui.Caption(waiting, Palette.Warning);
@@ -460,16 +460,16 @@ internal sealed class FlyoutWindow : Window
         {
             trailing = row.Status switch
             {
-                ServiceRow.Kind.Ready or ServiceRow.Kind.Unavailable => null,
-                ServiceRow.Kind.Reconnect => Ui.Row(8, Ui.Dot(Palette.Attention), Ui.Button("Reconnect", () => model.Connect(row.Service, ConnectOrigin.MenuItem), false, true)),
-                ServiceRow.Kind.Connect => Ui.Button("Connect", () => model.Connect(row.Service, ConnectOrigin.MenuItem), false, true),
+                ServiceRow.Kind.Connected or ServiceRow.Kind.ComingSoon => null,
+                ServiceRow.Kind.Reconnect => Ui.Row(8, Ui.Dot(Palette.Attention), Ui.Button("Reconnect", () => model.Connect(row.Service, ConnectOrigin.Connect), false, true)),
+                ServiceRow.Kind.Connect => Ui.Button("Connect", () => model.Connect(row.Service, ConnectOrigin.Connect), false, true),
                 _ => Ui.Caption(ServiceWords.Status(row.Status)),
             };
         }
         if (trailing is FrameworkElement element) element.HorizontalAlignment = HorizontalAlignment.Right;
         var slot = new Grid { Width = 120 };
         if (trailing != null) slot.Children.Add(trailing);
-        (string Text, bool Dot)? readyDetail = row.Status == ServiceRow.Kind.Ready ? ("Ready to record", true) : row.Detail;
+        (string Text, bool Dot)? readyDetail = row.Status == ServiceRow.Kind.Connected ? ("Ready to record", true) : row.Detail;
         UIElement status = readyDetail is not { } line ? null
             : line.Dot ? Ui.Row(6, Ui.Dot(Palette.Ready), Ui.Caption(line.Text))
             : Ui.Caption(line.Text);
@@ -777,14 +777,14 @@ internal sealed class FlyoutWindow : Window
     {
         body.Children.Add(TitleHeader(show.Name, show.PosterUrl, show.Service, show.Facts,
             Ui.Row(8,
-                show.AllOn ? Disabled("Recording All") : Ui.Button("Record All", () => model.RecordAll(force: false), prominent: true),
+                show.AllOn ? Disabled("Recording All") : Ui.Button("Record All", () => model.RecordAll(confirmed: false), prominent: true),
                 !show.NewEpisodesOn ? Ui.Button("New Episodes", () => model.RecordNewEpisodes()) : Ui.Row(4, Ui.Icon("\uE73E", Margin, Palette.Secondary), Ui.Caption("New Episodes")))));
         if (model.ConfirmRecordAll is { } confirm)
         {
             var dialog = Ui.Column(8,
                 Ui.Text($"Record all {confirm.Item1} episodes? That's about {confirm.Item2} hours.", wrap: true),
                 Ui.Row(8,
-                    Ui.Button("Record All", () => model.RecordAll(force: true), prominent: true),
+                    Ui.Button("Record All", () => model.RecordAll(confirmed: true), prominent: true),
                     Ui.Button("Cancel", () => model.ConfirmRecordAll = null)));
             body.Children.Add(Ui.Card(dialog));
         }
@@ -824,7 +824,7 @@ internal sealed class FlyoutWindow : Window
     private void RenderMovie(MoviePage movie)
     {
         UIElement trailing = movie.Card is not null ? null
-            : movie.State == MoviePage.MovieState.Available ? Ui.Button(movie.ButtonTitle, () => model.RecordMovie(), prominent: true)
+            : movie.State == MoviePage.MovieState.None ? Ui.Button(movie.ButtonTitle, () => model.RecordMovie(), prominent: true)
             : Disabled(movie.ButtonTitle);
         body.Children.Add(TitleHeader(movie.Name, movie.PosterUrl, movie.Service, movie.Facts, trailing));
         if (movie.Card is { } card)
@@ -842,8 +842,8 @@ internal sealed class FlyoutWindow : Window
     {
         var color = card.State switch
         {
-            RecordCard.Kind.Queued or RecordCard.Kind.Blocked or RecordCard.Kind.Recording => Palette.Live,
-            RecordCard.Kind.Done => Palette.Ready,
+            RecordCard.Kind.Waiting or RecordCard.Kind.Starting or RecordCard.Kind.Recording => Palette.Live,
+            RecordCard.Kind.Ready => Palette.Ready,
             RecordCard.Kind.Failed => Palette.Attention,
             _ => Palette.Tertiary,
         };
@@ -857,22 +857,22 @@ internal sealed class FlyoutWindow : Window
                 card.Detail is { } detail ? Ui.Caption(detail, wrap: true) : null));
         switch (card.Button)
         {
-            case RecordCard.Action.WatchHere:
+            case RecordCard.Action.Watch:
                 copy.Children.Add(CardButton("\uE7F8", card.ButtonLabel ?? "Watch on This PC", () => model.WatchHere(watch)));
                 break;
-            case RecordCard.Action.WatchInBrowserOnly:
+            case RecordCard.Action.WatchLater:
                 copy.Children.Add(CardButton("\uE7F8", card.ButtonLabel ?? "Watch on This PC", null));
                 break;
             case RecordCard.Action.TryAgain:
                 copy.Children.Add(CardButton("\uE72C", card.ButtonLabel ?? "Try Again", tryAgain));
                 break;
-            case RecordCard.Action.ConnectService when card.ConnectService is { } service:
-                copy.Children.Add(CardButton(null, card.ButtonLabel ?? "Connect", () => model.Connect(service, ConnectOrigin.TitlePage)));
+            case RecordCard.Action.Connect when card.ConnectService is { } service:
+                copy.Children.Add(CardButton(null, card.ButtonLabel ?? "Connect", () => model.Connect(service, ConnectOrigin.WhenNeeded)));
                 break;
         }
         // A second, quiet action under the one above: the same recording in the
         // browser (PRD 6.3).
-        if (card.Button == RecordCard.Action.WatchHere)
+        if (card.Button == RecordCard.Action.Watch)
         {
             var alsoWeb = CardButton("\uE774" /* Globe */, "Watch in Browser", () => model.WatchInBrowser(card.RecordingId));
             alsoWeb.Style = null;
@@ -917,10 +917,10 @@ internal sealed class FlyoutWindow : Window
     private UIElement EpisodeStatus(ShowPage show, ShowPage.EpisodeRow e, RecordCard status) => status.State switch
     {
         RecordCard.Kind.Failed => Ui.Row(8, Ui.Caption(status.Short, Palette.Warning), Ui.Button("Try Again", () => model.RecordEpisode(e.Id), false, true)),
-        RecordCard.Kind.Done => WatchSplit(new WatchRequest(status.RecordingId, show.Name + " · " + e.Title, show.Service, status.ExpectedSeconds)),
-        RecordCard.Kind.Queued or RecordCard.Kind.Recording => Ui.Row(6, Ui.Dot(Palette.Live), Ui.Caption(status.Short)),
-        _ when status.Button == RecordCard.Action.ConnectService && status.ConnectService is { } service
-            => Ui.Button(status.Short, () => model.Connect(service, ConnectOrigin.TitlePage), false, true),
+        RecordCard.Kind.Ready => WatchSplit(new WatchRequest(status.RecordingId, show.Name + " · " + e.Title, show.Service, status.ExpectedSeconds)),
+        RecordCard.Kind.Waiting or RecordCard.Kind.Recording => Ui.Row(6, Ui.Dot(Palette.Live), Ui.Caption(status.Short)),
+        _ when status.Button == RecordCard.Action.Connect && status.ConnectService is { } service
+            => Ui.Button(status.Short, () => model.Connect(service, ConnectOrigin.WhenNeeded), false, true),
         _ => Ui.Caption(status.Short),
     };
 

@@ -150,7 +150,7 @@ internal sealed class WelcomeWindow : AppWindowBase
         email.Margin = new Thickness(0, 8, 0, 0);
         panel.Children.Add(email);
         panel.Children.Add(Error());
-        var send = Ui.Button(model.Sending ? "Sending…" : "Continue", () => model.SendCode(), primary: true);
+        var send = Ui.Button(model.Sending ? "Sending…" : "Continue", () => model.SendCode(), prominent: true);
         send.HorizontalAlignment = HorizontalAlignment.Stretch;
         send.IsEnabled = !model.Sending;
         send.Margin = new Thickness(0, 16, 0, 0);
@@ -182,7 +182,7 @@ internal sealed class WelcomeWindow : AppWindowBase
         if (code.Text != model.Code) code.Text = model.Code;
         panel.Children.Add(code);
         panel.Children.Add(Error());
-        var sign = Ui.Button(model.Sending ? "Signing In…" : "Sign In", () => model.VerifyCode(), primary: true);
+        var sign = Ui.Button(model.Sending ? "Signing In…" : "Sign In", () => model.VerifyCode(), prominent: true);
         sign.HorizontalAlignment = HorizontalAlignment.Stretch;
         sign.IsEnabled = !model.Sending;
         sign.Margin = new Thickness(0, 16, 0, 24);
@@ -210,7 +210,7 @@ internal sealed class WelcomeWindow : AppWindowBase
             notice.Margin = new Thickness(0, 8, 0, 0);
             panel.Children.Add(notice);
         }
-        var done = Ui.Button("Done", () => { model.FinishOnboarding(); AppWindow.Hide(); }, primary: true);
+        var done = Ui.Button("Done", () => { model.FinishOnboarding(); AppWindow.Hide(); }, prominent: true);
         done.MinWidth = 120;
         return WithFooter(panel, FooterBar(Ui.Text("You can add more later in Settings.", 14, color: Palette.Secondary), [done]));
     }
@@ -223,7 +223,7 @@ internal sealed class WelcomeWindow : AppWindowBase
     {
         // The line under the name: a lost sign-in, or the row's own detail,
         // with a dot in front when it asks for one.
-        UIElement? detail = row.Status == ServiceRow.Kind.Lost
+        UIElement? detail = row.Status == ServiceRow.Kind.Reconnect
             ? Ui.Caption("Signed out. Its recordings are waiting.", Palette.Warning)
             : row.Detail is not (var words, var verb) ? null
             : verb ? Ui.Row(6, Ui.Dot(Palette.Ready), Ui.Caption(words, Palette.Secondary))
@@ -239,13 +239,13 @@ internal sealed class WelcomeWindow : AppWindowBase
         UIElement? action = working ? Ui.Spinner($"Signing in to {row.Service.Name}")
             : row.Status switch
             {
-                ServiceRow.Kind.Needed => Ui.Button("Connect", () => model.Connect(row.Service)),
-                ServiceRow.Kind.Lost => Ui.Button("Reconnect", () => model.Connect(row.Service)),
-                ServiceRow.Kind.Here when disconnect != null =>
+                ServiceRow.Kind.Connect => Ui.Button("Connect", () => model.Connect(row.Service)),
+                ServiceRow.Kind.Reconnect => Ui.Button("Reconnect", () => model.Connect(row.Service)),
+                ServiceRow.Kind.Connected when disconnect != null =>
                     Ui.Row(20, check,
                         Ui.Enabled(Ui.Button("Disconnect", () => disconnect(row.Service)),
                             model.Current == null || !model.DisconnectsHere(row.Service))),
-                ServiceRow.Kind.Here => check,
+                ServiceRow.Kind.Connected => check,
                 // Nothing to say while the list is still checking.
                 ServiceRow.Kind.Checking => null!,
                 _ => Ui.Text(ServiceWords.Status(row.Status), 14, color: Palette.Secondary),

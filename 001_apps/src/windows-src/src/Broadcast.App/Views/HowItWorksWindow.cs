@@ -20,7 +20,7 @@ sealed class HowItWorksWindow : AppWindowBase
     const string Help = "mailto:hello@company.example";
 
     public HowItWorksWindow(AppModel model)
-        : base(width: 720, height: 900, hiddenOnClose: false)
+        : base(width: 720, height: 900, resizable: false)
     {
         var view = new StackPanel { Spacing = 0, Padding = new Thickness(56, 16, 56, 28) };
 
@@ -101,7 +101,7 @@ sealed class HowItWorksWindow : AppWindowBase
         rules.Children.Add(donts);
         view.Children.Add(rules);
 
-        var done = Ui.Button("Done", () => AppWindow.Hide(), primary: true);
+        var done = Ui.Button("Done", () => AppWindow.Hide(), prominent: true);
         done.MinWidth = 120;
         var website = Ui.Button("Open Website", () => model.Open(model.Config.WebUrl));
         website.MinWidth = 120;

@@ -58,6 +58,13 @@ internal static class Ui
         IsTextScaleFactorEnabled = true,
     };
 
+    // An element with one more setting made in place, for a property its factory doesn't take.
+    public static T With<T>(this T element, Action<T> change) where T : UIElement
+    {
+        change(element);
+        return element;
+    }
+
     public static TextBlock Caption(string text, global::Windows.UI.Color? color = null, bool wrap = false) =>
         Text(text, 12, color ?? Palette.Secondary, wrap: wrap);
 
@@ -74,7 +81,7 @@ internal static class Ui
         Glyph = glyph, FontSize = size, Foreground = new SolidColorBrush(color ?? Palette.Primary),
     };
 
-    public static Button Button(string title, Action click, bool accent = false, bool small = false)
+    public static Button Button(string title, Action click, bool prominent = false, bool small = false)
     {
         var button = new Button
         {
@@ -85,7 +92,7 @@ internal static class Ui
             Height = small ? 24 : double.NaN,
             CornerRadius = new CornerRadius(4), VerticalAlignment = VerticalAlignment.Center,
         };
-        if (accent) button.Style = (Style)Application.Current.Resources["AccentButtonStyle"];
+        if (prominent) button.Style = (Style)Application.Current.Resources["AccentButtonStyle"];
         button.Click += (_, _) => click();
         return button;
     }
@@ -157,7 +164,7 @@ internal static class Ui
     }
 
     // leading | stretched middle | trailing
-    public static Grid Line(UIElement leading, UIElement middle, UIElement trailing, double spacing = 12)
+    public static Grid Line(UIElement leading, UIElement middle, UIElement trailing = null, double spacing = 12)
     {
         var grid = new Grid { ColumnSpacing = spacing };
         var column = 0;

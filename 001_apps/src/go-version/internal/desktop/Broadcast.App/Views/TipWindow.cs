@@ -28,7 +28,7 @@ internal sealed class TipWindow : Window
         {
             _ = global::Windows.System.Launcher.LaunchUriAsync(new global::System.Uri("ms-settings:taskbar"));
             AppWindow.Hide();
-        }, accent: true);
+        }, prominent: true);
         var gotIt = Ui.Button("Got It", () => AppWindow.Hide());
 
         var actions = new Grid { ColumnSpacing = 8, Margin = new Thickness(0, 12, 0, 0) };
