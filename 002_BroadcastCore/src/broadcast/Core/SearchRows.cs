@@ -105,10 +105,10 @@ public static class SearchRows
                 Id = $"tmdb:{typeName}:{c.TmdbId}",
                 Kind = c.Type,
                 Name = c.Name,
-                Meta = string.Join(" · ",
+                Meta = string.Join(" · ", new[] {
                     (c.Type == TitleType.Show ? "Show" : "Movie"),
                     c.Year?.ToString(),
-                    watchable?.Name),
+                    watchable?.Name }.OfType<string>()),
                 PosterUrl = c.PosterUrl,
                 Pick = new TitlePick.Tmdb(c.TmdbId, c.Type, watchable),
             };
