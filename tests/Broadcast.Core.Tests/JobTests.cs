@@ -302,4 +302,288 @@ public class JobTests
         await model.ActivateSelection();
         Assert.Single(rig.Http.Sent("POST", "/guide/airings/a1/record"));
     }
+
+    [Fact]
+    public async Task TheNowTabRecordingUpNextWaitingAndConnectOffers()
+    {
+        var rig = new Rig().Launched();
+        var model = rig.Model;
+        rig.Http.On("GET", "/recordings/queue", """
+            {"now":{"recordingId":"r1","titleId":"t-show","name":"Abbott","service":"hulu","episode":{"season":2,"episode":1,"name":"Back"}},
+             "queued":[{"recordingId":"r2","titleId":"t-show","name":"Abbott","service":"hulu","waitingOn":"needs_sign_in_on_computer"},
+                       {"recordingId":"r3","titleId":"t-m","name":"Alien","service":"max","startsAt":"2026-12-11T20:00:00Z"},
+                       {"recordingId":"r4","titleId":"t-m2","name":"Aliens","service":"max"}]}
+            """)
+            .On("GET", "/titles/t-show", Show.Replace("\"recordings\":[]", "\"recordings\":[{\"id\":\"r2\",\"status\":\"queued\",\"episodeId\":\"e22\"}]"));
+        await model.Refresh();
+        rig.State("""{"hulu":"signed_in"}""", current: """{"recordingId":"r1","title":"Abbott","service":"hulu","startedAt":0}""");
+
+        Assert.Equal("r1", Assert.Single(model.RecordingNow).RecordingId);
+        Assert.Equal(["r1", "r2", "r3"], model.UpNext.Select(i => i.RecordingId));
+        Assert.Equal("Connect Hulu", Words.Waiting(model.QueuedItems[0]));
+        Assert.Equal("r1", model.Current!.RecordingId);
+
+        await model.OpenTitle("t-show");
+        var card = model.Show!.Episodes.Single(e => e.Id == "e22").Status!;
+        Assert.Equal(RecordCard.Kind.Waiting, card.State);
+        Assert.Equal(RecordCard.Action.Connect, card.Button);
+        Assert.Equal(ServiceId.Hulu, card.ConnectService);
+    }
+
+    [Fact]
+    public async Task TheLibraryTabGroupsCapsAndLeansOnTheWeb()
+    {
+        var rig = new Rig().Launched();
+        var model = rig.Model;
+        static string Recording(string id, string title, string type, string episode = "") =>
+            $$"""{"id":"{{id}}","titleId":"{{title}}","status":"ready","createdAt":"2026-12-09T18:00:00Z","title":{"id":"{{title}}","service":"hulu","type":"{{type}}","name":"{{title}}","backdropUrl":"{{title}}.jpg"}{{episode}}}""";
+        rig.Http.On("GET", "/recordings", $$"""{"recordings":[{{Recording("a", "Show", "show", ",\"episode\":{\"season\":1,\"episode\":1}")}},{{Recording("b", "Film", "movie")}},{{Recording("c", "Show", "show")}}],"nextCursor":"more"}""");
+        await model.Refresh();
+
+        model.PanelTab = PanelTab.Library;
+        await Rig.Until(() => model.Library is not null, "the library");
+        Assert.Equal(PanelTab.Library, rig.Prefs.PanelTab);
+        var (entries, capped) = model.Recorded;
+        Assert.True(capped);
+        Assert.Equal(2, entries.Count);
+        Assert.Equal(["a", "c"], Assert.IsType<LibraryEntry.Show>(entries[0]).Episodes.Select(e => e.Id));
+        Assert.Equal("b", Assert.IsType<LibraryEntry.Movie>(entries[1]).Recording.Id);
+        Assert.Equal("Show.jpg", model.Art["Show"].BackdropUrl);
+        Assert.Equal("https://web.example/library", model.Config.LibraryUrl.ToString());
+        Assert.Equal("Yesterday", Words.Ago(LibraryRows.RecordedAt(model.Library![0]), rig.Now, TimeZoneInfo.Utc));
+    }
+
+    [Fact]
+    public async Task WatchHereOrInTheBrowser()
+    {
+        var rig = new Rig().Launched();
+        var model = rig.Model;
+        rig.Http.On("POST", "/recordings/r1/playback", """{"recordingId":"r1","playlistPath":"/hls/r1/index.m3u8","expiresAt":"2026-12-10T19:00:00Z","live":false,"durationSeconds":1300,"positionSeconds":600}""")
+            .On("POST", "/recordings/r2/playback", """{"error":"unauthorized"}""", 401);
+        await model.Refresh();
+        WatchSession? session = null;
+        model.WatchRequested += s => session = s;
+
+        await model.WatchHere(new WatchRequest("r1", "Abbott", ServiceId.Hulu));
+        Assert.Equal("http://127.0.0.1:8787/hls/r1/index.m3u8", session!.Link.PlaylistPath);
+        Assert.Equal(600, session.StartSeconds);
+
+        await model.WatchHere(new WatchRequest("r2", "Alien", ServiceId.Max));
+        Assert.Equal("https://web.example/watch/r2", rig.System.Opened.Last().ToString());
+    }
+
+    const string Saved = "5d7c9a2e-1111-4222-8333-444455556666";
+
+    static LibraryRecording Recording(string id) => new()
+    {
+        Id = id, TitleId = "t-show", Status = "ready", DurationSeconds = 1320,
+        Title = new() { Id = "t-show", Service = ServiceId.Hulu, Type = TitleType.Show, Name = "Abbott" },
+        Episode = new() { Season = 2, Episode = 1, Name = "Back" },
+    };
+
+    [Fact]
+    public async Task SaveToThePcPlayOfflineRenewRemoveAndPlanEnd()
+    {
+        var rig = new Rig().Launched();
+        var model = rig.Model;
+        rig.Http.On("POST", "/offline/passes", $$"""{"recordingId":"{{Saved}}","deviceId":"d","issuedAt":"2026-12-10T18:00:00Z","expiresAt":"2027-01-09T18:00:00Z","playlistUrl":"/hls/{{Saved}}/master.m3u8"}""")
+            .On("GET", $"/hls/{Saved}/master.m3u8", "#EXTM3U\n#EXT-X-STREAM-INF:BANDWIDTH=100\nlow.m3u8\n#EXT-X-STREAM-INF:BANDWIDTH=900\nhigh.m3u8\n")
+            .On("GET", $"/hls/{Saved}/high.m3u8", "#EXTM3U\n#EXTINF:4,\nseg0.ts\n#EXTINF:4,\nseg1.ts\n#EXT-X-ENDLIST\n")
+            .On("GET", $"/hls/{Saved}/seg*", "segment-bytes")
+            .On("POST", "/offline/passes/renew", $$"""{"passes":[{"recordingId":"{{Saved}}","expiresAt":"2027-01-10T18:00:00Z"}],"revoked":[]}""")
+            .On("DELETE", $"/offline/passes/{Saved}", "{}");
+        await model.Refresh();
+
+        await model.SaveToPc(Recording(Saved));
+        await Rig.Until(() => model.Offline!.Copy(Saved)?.State == OfflineState.Saved, "the saved copy");
+        Assert.Empty(rig.Http.Sent("GET", $"/hls/{Saved}/low.m3u8"));
+        Assert.Equal("segment-bytes", System.Text.Encoding.UTF8.GetString(model.Offline!.Saver.Read(Saved, "00001.ts")!));
+        Assert.DoesNotContain("segment-bytes", File.ReadAllText(Directory.GetFiles(Path.Combine(rig.StateDir, "Saved", Saved))[0]));
+
+        OfflineCopy? playing = null;
+        model.PlayRequested += c => playing = c;
+        rig.Http.Offline = true;
+        await model.WatchHere(new WatchRequest(Saved, "Abbott", ServiceId.Hulu));
+        Assert.Equal(Saved, playing!.RecordingId);
+        rig.Http.Offline = false;
+
+        await model.Refresh();
+        Assert.Contains(Saved, rig.Http.Sent("POST", "/offline/passes/renew").Single().Body);
+        Assert.Equal("2027-01-10T18:00:00Z", model.Offline.Copy(Saved)!.PassExpiresAt);
+
+        rig.Http.On("GET", "/me", Rig.Me().Replace("\"active\"", "\"canceled\""));
+        await model.Refresh();
+        playing = null;
+        model.PlaySaved(Saved);
+        Assert.Null(playing);
+        Assert.StartsWith(OfflineRules.PlanOver.Title, model.Notice);
+
+        await model.RemoveFromPc(Saved);
+        Assert.Null(model.Offline.Copy(Saved));
+        Assert.Contains(rig.Http.Requests, r => r.Method == "DELETE" && r.Path == $"/offline/passes/{Saved}");
+        Assert.False(Directory.Exists(Path.Combine(rig.StateDir, "Saved", Saved)));
+    }
+
+    [Fact]
+    public async Task DownloadARecordingsFileAndRevealIt()
+    {
+        var rig = new Rig().Launched();
+        var model = rig.Model;
+        var polls = 0;
+        rig.Http.On("POST", "/recordings/r1/download", """{"id":"d1","state":"preparing","fileName":"x"}""")
+            .On("GET", "/downloads/d1", (_, _) => FakeHttp.Json(++polls < 2
+                ? """{"id":"d1","state":"preparing","fileName":"x"}"""
+                : """{"id":"d1","state":"ready","fileName":"Abbott S2E1.mp4","url":"http://files.example/f/d1.mp4"}"""))
+            .On("GET", "/f/d1.mp4", "0123456789");
+        await model.Refresh();
+        Directory.CreateDirectory(rig.System.Downloads);
+        File.WriteAllText(Path.Combine(rig.System.Downloads, "Abbott S2E1.mp4"), "older");
+
+        await model.Download(Recording("r1"));
+        var file = Path.Combine(rig.System.Downloads, "Abbott S2E1 (2).mp4");
+        Assert.Equal(new DownloadProgress.Done(file), model.Downloads["r1"]);
+        Assert.Equal("0123456789", File.ReadAllText(file));
+        Assert.Equal("Abbott S2 E1 is in your Downloads folder.", Assert.Single(rig.Notifier.Posted.OfType<AppNotice.Downloaded>()).Body);
+
+        await model.Download(Recording("r1"));
+        Assert.Equal(file, Assert.Single(rig.System.Revealed));
+        Assert.Single(rig.Http.Sent("POST", "/recordings/r1/download"));
+    }
+
+    [Fact]
+    public void SettingsKeepAwakeWakeNotifyAndStartWithWindows()
+    {
+        var rig = new Rig().Launched();
+        var model = rig.Model;
+        rig.State("""{"hulu":"signed_in"}""", current: """{"recordingId":"r1","title":"Abbott","service":"hulu","startedAt":0}""");
+        Assert.True(rig.System.KeepingAwake);
+        model.KeepAwake = false;
+        Assert.False(rig.Prefs.KeepAwake);
+        Assert.False(rig.System.KeepingAwake);
+
+        model.WakeToRecord = false;
+        Assert.False(rig.Prefs.WakeToRecord);
+        model.NotifyWhenReady = false;
+        rig.Recorder.Says("""{"type":"event","event":{"type":"job_finished","recordingId":"r1","title":"Abbott","outcome":{"kind":"ready"}}}""");
+        Assert.Empty(rig.Notifier.Posted.OfType<AppNotice.RecordingReady>());
+
+        model.SetStartWithWindows(true);
+        Assert.True(model.StartsWithWindows);
+        rig.System.StartupRefused = true;
+        model.SetStartWithWindows(false);
+        Assert.True(model.StartsWithWindows);
+        Assert.NotNull(model.SettingsError);
+    }
+
+    [Fact]
+    public async Task NotificationsForReadyFailedSignedOutAndPower()
+    {
+        var rig = new Rig().Launched();
+        await rig.Model.Refresh();
+        rig.State("""{"hulu":"signed_in"}""");
+        rig.Recorder.Says("""{"type":"event","event":{"type":"job_finished","recordingId":"r1","title":"Abbott","outcome":{"kind":"ready"}}}""");
+        rig.Recorder.Says("""{"type":"event","event":{"type":"job_finished","recordingId":"r2","title":"Alien","service":"hulu","outcome":{"kind":"failed","error":"x"}}}""");
+        rig.State("""{"hulu":"needs_sign_in"}""");
+
+        var ready = Assert.IsType<AppNotice.RecordingReady>(rig.Notifier.Posted[0]);
+        Assert.Equal(("Abbott is ready", "r1"), (ready.Heading, ready.RecordingId));
+        Assert.Equal("Alien didn't record", rig.Notifier.Posted[1].Heading);
+        Assert.Equal("Hulu signed you out", rig.Notifier.Posted[2].Heading);
+
+        rig.System.Laptop = true;
+        rig.State("""{"hulu":"signed_in"}""", current: """{"recordingId":"r3","title":"Live","service":"hulu","startedAt":0,"live":true}""");
+        Assert.Single(rig.Notifier.Posted.OfType<AppNotice.KeepOpen>());
+        Assert.Equal("Recording Live · Keep your PC open until it finishes", rig.Model.KeepOpenLine);
+    }
+
+    [Fact]
+    public async Task PowerWakeTimerSleepWakeConditionsAndDrain()
+    {
+        var rig = new Rig().Launched();
+        var model = rig.Model;
+        rig.Http.On("GET", "/recordings/queue", """{"now":null,"queued":[{"recordingId":"r9","titleId":"t","name":"Late Show","service":"hulu","startsAt":"2026-12-10T19:00:00Z"},{"recordingId":"r8","titleId":"t","name":"Elsewhere","service":"max","startsAt":"2026-12-10T18:30:00Z"}]}""");
+        await model.Refresh();
+
+        var sleeping = model.SystemWillSleep();
+        rig.Recorder.Replies("sleep");
+        await sleeping;
+        Assert.Equal(DateTimeOffset.Parse("2026-12-10T18:55:00Z"), rig.System.WakeTimers.Last());
+        var waking = model.SystemDidWake();
+        rig.Recorder.Replies("wake");
+        await waking;
+        Assert.Null(rig.System.WakeTimers.Last());
+
+        model.SystemChanged(energySaver: true, new NetworkState(true, Metered: true));
+        var conditions = rig.Recorder.Last("conditions");
+        Assert.Equal(("low_power", false), ((string?)conditions["hold"], (bool)conditions["uploads"]!));
+        Assert.Equal("Waiting for Energy Saver to turn off", model.StatusLine);
+
+        rig.State("""{"hulu":"signed_in"}""", current: """{"recordingId":"r9","title":"Late Show","service":"hulu","startedAt":0}""");
+        Assert.True(rig.System.KeepingAwake);
+        rig.Now = rig.Now.AddMinutes(5);
+        rig.System.Battery = 76;
+        model.SystemChanged(energySaver: false, new NetworkState());
+        Assert.Equal(LidRules.PowerWarning, model.PowerWarning);
+        Assert.Single(rig.Notifier.Posted.OfType<AppNotice.PowerDrain>());
+    }
+
+    [Fact]
+    public void LinksOpenSignInOrConnect()
+    {
+        var me = System.Text.Json.JsonSerializer.Deserialize<MeResponse>(Rig.Me(), Json.Options);
+        IReadOnlyList<ServiceId> supported = [ServiceId.Hulu];
+        Assert.IsType<AppLink.LinkAction.SignIn>(AppLink.Parse("broadcast-recorder://open")!.ActionFor(false, me!, supported));
+        Assert.Equal(new AppLink.LinkAction.ConnectService(ServiceId.Hulu), AppLink.Parse("broadcast-recorder://connect/HULU")!.ActionFor(true, me!, supported));
+        Assert.IsType<AppLink.LinkAction.ShowFlyout>(AppLink.Parse("broadcast-recorder://connect/netflix")!.ActionFor(true, me!, supported));
+        Assert.IsType<AppLink.Open>(AppLink.Parse("broadcast-recorder://connect/nowhere"));
+        Assert.Null(AppLink.Parse("https://connect/hulu"));
+        Assert.Null(AppLink.Parse("broadcast-recorder://delete"));
+    }
+
+    [Fact]
+    public async Task UpdatesWaitUntilNothingRecordsOrStartsSoon()
+    {
+        var rig = new Rig().Launched();
+        var model = rig.Model;
+        await model.Refresh();
+        Assert.True(model.UpdateCanInstall);
+        rig.State("""{"hulu":"signed_in"}""", current: """{"recordingId":"r1","title":"Abbott","service":"hulu","startedAt":0}""");
+        Assert.False(model.UpdateCanInstall);
+        rig.State("""{"hulu":"signed_in"}""");
+        model.Playing = true;
+        Assert.False(model.UpdateCanInstall);
+        model.Playing = false;
+        rig.Http.On("GET", "/recordings/queue", """{"now":null,"queued":[{"recordingId":"r2","titleId":"t","name":"Soon","service":"hulu","startsAt":"2026-12-10T18:05:00Z"}]}""");
+        await model.Refresh();
+        Assert.False(model.UpdateCanInstall);
+    }
+
+    [Fact]
+    public async Task TheRecorderRestartsWithBackoffAndFailsItsWaiters()
+    {
+        var rig = new Rig();
+        var delays = new List<TimeSpan>();
+        rig.Engine.Pause = d => { delays.Add(d); return Task.CompletedTask; };
+        rig.Model.Launch();
+        Assert.Equal(1, rig.Starts);
+        Assert.Equal("device-token", (string?)rig.Recorder.Sent[0]["token"]);
+        Assert.Equal(["token", "conditions", "state"], rig.Recorder.Sent.Take(3).Select(o => (string?)o["type"]));
+
+        var asking = rig.Engine.CheckSignIns();
+        rig.Recorder.Exit(1);
+        Assert.Equal("The recorder stopped. Try again.", (await Assert.ThrowsAsync<EngineFailure>(() => asking)).Message);
+        await Rig.Until(() => rig.Starts == 2, "the restart");
+        rig.Recorder.Exit(1);
+        await Rig.Until(() => rig.Starts == 3, "the second restart");
+        Assert.Equal([TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(4)], delays);
+
+        rig.Recorder.Says("""{"type":"hello","version":"1","supported":[]}""");
+        rig.Recorder.Exit(1);
+        await Rig.Until(() => rig.Starts == 4, "the restart after a hello");
+        Assert.Equal(TimeSpan.FromSeconds(2), delays.Last());
+
+        rig.Model.Quit();
+        Assert.True(rig.Recorder.Got("quit"));
+        Assert.True(rig.Recorder.Closed);
+    }
 }
