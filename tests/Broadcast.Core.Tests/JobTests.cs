@@ -180,15 +180,21 @@ public class JobTests
         return rig;
     }
 
+    static async Task<Rig> Searched()
+    {
+        var rig = WithCatalog();
+        await rig.Model.Refresh();
+        rig.Model.Query = "ab";
+        rig.Model.QueryChanged();
+        await Rig.Until(() => rig.Model.Results.Count == 3, "results");
+        return rig;
+    }
+
     [Fact]
     public async Task SearchResultsCollectionsAndTheKeyboard()
     {
-        var rig = WithCatalog();
+        var rig = await Searched();
         var model = rig.Model;
-        await model.Refresh();
-        model.Query = "ab";
-        model.QueryChanged();
-        await Rig.Until(() => model.Results.Count == 3, "results");
 
         Assert.Equal(PanelPage.Results, model.Page);
         Assert.Equal("Show · 2021 · Hulu", model.Results[0].Meta);
@@ -213,12 +219,8 @@ public class JobTests
     [Fact]
     public async Task AShowsPageSeasonsBackAndTheWeb()
     {
-        var rig = WithCatalog();
+        var rig = await Searched();
         var model = rig.Model;
-        await model.Refresh();
-        model.Query = "ab";
-        model.QueryChanged();
-        await Rig.Until(() => model.Results.Count == 3, "results");
         await model.ActivateSelection();
 
         Assert.Equal(PanelPage.Show, model.Page);
