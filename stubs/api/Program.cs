@@ -191,7 +191,7 @@ v.MapPut("/library/titles/{id}", async (string id, HttpRequest r) =>
     if (TitleOf(id) is not { } t) return Error(404, "not_found");
     if ((string?)body["record"] == "all")
     {
-        var missing = (t.Seasons ?? []).SelectMany(s => Episodes(t, s.Season)).Select(e => (string)JsonSerializer.SerializeToNode(e, web)!["id"]!)
+        var missing = (t.Seasons ?? []).SelectMany(s => Enumerable.Range(1, s.Episodes.Count).Select(n => $"{t.Id}-s{s.Season}e{n}"))
             .Where(e => !a.Recordings.Any(rec => rec.EpisodeId == e)).ToList();
         if ((bool?)body["confirm"] != true)
             return Error(409, "confirm_required", "Record every episode?", new { episodes = missing.Count, hours = Math.Max(1, (int)Math.Ceiling(missing.Count * 22 / 60.0)) });
