@@ -13,7 +13,7 @@ public enum ContextMenuMode { PopupMenu }
 
 public sealed class TaskbarIcon : IDisposable
 {
-    private readonly TrayIcon icon = new("Broadcast.HomeRecorder.Tray");
+    private readonly TrayIcon icon = new("Broadcast.HomeRecorder.Tray") { UseStandardTooltip = true };
     private System.Drawing.Icon? image;
     private string toolTipText = "";
 
@@ -47,7 +47,10 @@ public sealed class TaskbarIcon : IDisposable
             if (e.MouseEvent == MouseEvent.IconLeftMouseUp && LeftClickCommand?.CanExecute(null) == true)
                 LeftClickCommand.Execute(null);
             else if (e.MouseEvent == MouseEvent.IconRightMouseUp && ContextFlyout != null)
+            {
+                WindowUtilities.SetForegroundWindow(icon.WindowHandle);
                 Menu(ContextFlyout).Show(icon.WindowHandle, e.Point.X, e.Point.Y);
+            }
         };
     }
 
