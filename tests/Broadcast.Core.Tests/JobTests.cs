@@ -12,7 +12,7 @@ public class JobTests
         rig.Http.On("POST", "/auth/v1/otp", "{}")
             .On("POST", "/auth/v1/verify", (_, body) => body!.Contains("\"123456\"")
                 ? FakeHttp.Json("""{"access_token":"session"}""")
-                : FakeHttp.Json("""{"error_code":"otp_expired"}""", 403))
+                : FakeHttp.Json("""{"code":403,"error_code":"otp_expired","msg":"Token has expired or is invalid"}""", 403))
             .On("POST", "/me/home-recorder/devices", """{"token":"device-token","recorderId":"rec-1"}""");
         var model = rig.Model;
         Assert.True(model.Onboarding);

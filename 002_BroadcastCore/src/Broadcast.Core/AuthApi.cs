@@ -28,7 +28,7 @@ public sealed class AuthApi
         {
             AuthErrorBody? err = null;
             try { err = System.Text.Json.JsonSerializer.Deserialize<AuthErrorBody>(text, Json.Options); } catch (System.Text.Json.JsonException) { }
-            throw new ApiException((int)response.StatusCode, err?.Error_code ?? err?.Code);
+            throw new ApiException((int)response.StatusCode, err?.Error_code ?? err?.Code?.ToString());
         }
         return text;
     }
@@ -58,7 +58,7 @@ public sealed class AuthApi
         return token ?? throw new System.Text.Json.JsonException("no access_token");
     }
 
-    private sealed record AuthErrorBody(string? Error_code, string? Code);
+    private sealed record AuthErrorBody(string? Error_code, object? Code);
     private sealed record Session(string Access_token);
 
     /// Turns the sign-in token into a Broadcast device token.
