@@ -318,12 +318,13 @@ public class JobTests
             """)
             .On("GET", "/titles/t-show", Show.Replace("\"recordings\":[]", "\"recordings\":[{\"id\":\"r2\",\"status\":\"queued\",\"episodeId\":\"e22\"}]"));
         await model.Refresh();
-        rig.State("""{"hulu":"signed_in"}""", current: """{"recordingId":"r1","title":"Abbott","service":"hulu","startedAt":0}""");
+        rig.State("""{"hulu":"signed_in"}""", current: $$"""{"recordingId":"r1","title":"Abbott","service":"hulu","startedAt":{{rig.Now.AddMinutes(-10).ToUnixTimeMilliseconds()}},"expectedRuntimeSeconds":1800}""");
 
         Assert.Equal("r1", Assert.Single(model.RecordingNow).RecordingId);
         Assert.Equal(["r1", "r2", "r3"], model.UpNext.Select(i => i.RecordingId));
         Assert.Equal("Connect Hulu", Words.Waiting(model.QueuedItems[0]));
         Assert.Equal("r1", model.Current!.RecordingId);
+        Assert.Equal("Recording · 20 min left", Words.Recording(model.Current, rig.Now).Label);
 
         await model.OpenTitle("t-show");
         var card = model.Show!.Episodes.Single(e => e.Id == "e22").Status!;

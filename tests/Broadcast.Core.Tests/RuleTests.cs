@@ -15,7 +15,7 @@ public class RuleTests
         var state = Assert.IsType<EngineMessage.State>(EngineMessage.Parse("""{"type":"state","busy":true,"hold":"cooling_down","services":{"hulu":"signed_in","peacock":"weird"},"current":{"recordingId":"r1","service":"hulu","progress":{"programmeSeconds":30}}}""")).Value;
         Assert.Equal((true, EngineHold.CoolingDown), (state.Busy, state.Hold));
         Assert.Equal(ServiceId.Hulu, Assert.Single(state.Services).Key);
-        Assert.Equal(30, state.Current!.Progress.ProgrammeSeconds);
+        Assert.Equal(30, state.Current!.Progress!.ProgrammeSeconds);
         var reply = Assert.IsType<EngineMessage.Reply>(EngineMessage.Parse("""{"type":"reply","id":3,"ok":true,"profiles":[{"name":" "},{"name":"Ana","kids":true}],"preselected":"Ana"}"""));
         Assert.Equal(new ServiceProfile("Ana", Kids: true), Assert.Single(reply.Profiles!));
         var e = Assert.IsType<EngineMessage.Event>(EngineMessage.Parse("""{"type":"event","event":{"type":"sign_in_window","service":"hulu","pid":42.0}}""")).Value;

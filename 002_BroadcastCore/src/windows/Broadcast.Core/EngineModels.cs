@@ -11,7 +11,7 @@ public sealed record EngineJob
     public double StartedAt { get; init; }
     public double? ExpectedRuntimeSeconds { get; init; }
     public bool Live { get; init; }
-    public JobProgress Progress { get; init; } = new();
+    public JobProgress? Progress { get; init; }
 }
 
 /// <summary>One progress measurement from a running recording.</summary>
