@@ -918,7 +918,7 @@ internal sealed class FlyoutWindow : Window
     {
         RecordCard.Kind.Failed => Ui.Row(8, Ui.Caption(status.Short, Palette.Warning), Ui.Button("Try Again", () => model.RecordEpisode(e.Id), false, true)),
         RecordCard.Kind.Ready => WatchSplit(new WatchRequest(status.RecordingId, show.Name + " · " + e.Title, show.Service, status.ExpectedSeconds)),
-        RecordCard.Kind.Waiting or RecordCard.Kind.Recording => Ui.Row(6, Ui.Dot(Palette.Live), Ui.Caption(status.Short)),
+        RecordCard.Kind.Waiting or RecordCard.Kind.Recording when status.Button != RecordCard.Action.Connect => Ui.Row(6, Ui.Dot(Palette.Live), Ui.Caption(status.Short)),
         _ when status.Button == RecordCard.Action.Connect && status.ConnectService is { } service
             => Ui.Button(status.Short, () => model.Connect(service, ConnectOrigin.WhenNeeded), false, true),
         _ => Ui.Caption(status.Short),
