@@ -201,7 +201,7 @@ public sealed class AppModel
     public bool PowerDraining { get => powerDraining; private set => Set(ref powerDraining, value); }
 
     public string? PowerWarning => PowerDraining && Current is not null
-        ? "Your PC is using more power than it's getting. Plug into a stronger charger so recording doesn't stop."
+        ? LidRules.PowerWarning
         : null;
 
     public string Query
@@ -294,7 +294,7 @@ public sealed class AppModel
     public async Task SendCode()
     {
         var normalized = LoginWords.NormalizeEmail(Email);
-        if (normalized is null) { SignInError = "Enter a valid email address."; return; }
+        if (normalized is null) { SignInError = LoginWords.InvalidEmail; return; }
         Email = normalized;
         Sending = true;
         SignInError = null;
@@ -331,7 +331,7 @@ public sealed class AppModel
     public async Task VerifyCode()
     {
         var normalized = LoginWords.NormalizeCode(Code);
-        if (normalized is null) { SignInError = "Enter the 6-digit code from the email."; return; }
+        if (normalized is null) { SignInError = LoginWords.InvalidCode; return; }
         Sending = true;
         SignInError = null;
         try
@@ -347,8 +347,8 @@ public sealed class AppModel
             catch (ApiException error)
             {
                 SignInError = error.Status == 429
-                    ? "Too many tries. Please wait a few minutes and try again."
-                    : "We couldn't check that code. Please try again.";
+                    ? LoginWords.VerifyRateLimited
+                    : LoginWords.VerifyFailed;
             }
             catch (Exception) { SignInError = Unreachable; }
         }
@@ -468,11 +468,11 @@ public sealed class AppModel
         catch (EngineFailure refused)
         {
             Notice = refused.Message.StartsWith("recording now", StringComparison.Ordinal)
-                ? "Broadcast is recording. Disconnect after it finishes." : "Couldn't disconnect. Try again.";
+                ? DisconnectWords.Busy : DisconnectWords.Failed;
         }
         catch (Exception)
         {
-            Notice = "Couldn't disconnect. Try again.";
+            Notice = DisconnectWords.Failed;
         }
         finally { Disconnecting = null; }
     }
@@ -662,7 +662,7 @@ public sealed class AppModel
         try { await Engine.ChooseProfile(flow.Service, chosen); next = flow with { Stage = ConnectStage.Done, Saving = false }; }
         catch (Exception)
         {
-            next = flow with { Saving = false, Error = "Couldn't save the profile. Try again." };
+            next = flow with { Saving = false, Error = ConnectWords.ProfileNotSaved };
         }
 
         // Only the flow this answer belongs to takes it.
@@ -807,10 +807,10 @@ public sealed class AppModel
     public void SystemChanged(bool energySaver, NetworkState network)
     {
         // The transition only.
-        var woke = !this.network.Online && network.Online;
+        var backOnline = !this.network.Online && network.Online;
         this.energySaver = energySaver;
         this.network = network;
-        if (woke) _ = Refresh();
+        if (backOnline) _ = Refresh();
         UpdateConditions();
         UpdatePower();
         WatchPower();

@@ -43,9 +43,9 @@ public sealed class AuthApi
     /// Exchange the code for the token.
     public async Task<string> Verify(string email, string code)
     {
-        if (_config.SignIn is AppConfig.SignInMethod.Dev(var email_))
+        if (_config.SignIn is AppConfig.SignInMethod.Dev(var userId))
         {
-            return email_;
+            return userId;
         }
 
         var text = await Supabase("verify", new Dictionary<string, object>

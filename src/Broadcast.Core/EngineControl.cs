@@ -44,12 +44,12 @@ public static class EngineRequest
     public static string Disconnect(int id, ServiceId service) =>
         Line(new() { ["type"] = "disconnect", ["id"] = id, ["service"] = service.Raw });
 
-    public static string Conditions(EngineConditions k) => Line(new()
+    public static string Conditions(EngineConditions conditions) => Line(new()
     {
         ["type"] = "conditions",
-        ["hold"] = k.Hold is { } h ? HoldName(h) : null,
-        ["abort"] = k.Abort,
-        ["uploads"] = k.Uploads,
+        ["hold"] = conditions.Hold is { } h ? HoldName(h) : null,
+        ["abort"] = conditions.Abort,
+        ["uploads"] = conditions.Uploads,
     });
 
     public static string Sleep(int id) => Line(new() { ["type"] = "sleep", ["id"] = id });
@@ -58,7 +58,7 @@ public static class EngineRequest
     public static string Quit() => Line(new() { ["type"] = "quit" });
 }
 
-/// <summary>A <see cref="EngineControl"/> failure the host showed as a plain message. <see cref="Refused"/> singles
+/// <summary>A <see cref="EngineClient"/> failure the host showed as a plain message. <see cref="Refused"/> singles
 /// out refusals the user caused by dismissing a window, which the host keeps out of its error log.</summary>
 public sealed class EngineFailure(string message, bool refused = false) : Exception(message)
 {
@@ -89,9 +89,9 @@ public sealed record EngineLocation(string Node, string Helper, string StateDir,
         if (exists(installedNode) && exists(installedHelper))
             return new EngineLocation(installedNode, installedHelper, stateDir, installedTools);
         if (env("BROADCAST_NODE") is { Length: > 0 } node
-            && env("BROADCAST_ENGINE_HELPER") is { Length: > 0 } cli
-            && exists(node) && exists(cli))
-            return new EngineLocation(node, cli, stateDir, null);
+            && env("BROADCAST_ENGINE_HELPER") is { Length: > 0 } helper
+            && exists(node) && exists(helper))
+            return new EngineLocation(node, helper, stateDir, null);
         return null;
     }
 }

@@ -58,8 +58,7 @@ public abstract record AppNotice
         Downloaded d => d.Name + " is in your Downloads folder.",
         SavedRemoved r => r.Message,
         KeepOpen => "Keep your PC open and plugged in until it finishes.",
-        PowerDrain => "Your PC is using more power than it's getting. " +
-                      "Plug into a stronger charger so recording doesn't stop.",
+        PowerDrain => LidRules.PowerWarning,
         _ => ""
     };
 }

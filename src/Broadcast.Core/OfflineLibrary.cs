@@ -58,7 +58,7 @@ public sealed class OfflineLibrary
 
     public IReadOnlyList<OfflineCopy> Copies => OfflineRules.Sorted(state.Copies);
     public OfflineCopy? Copy(string recordingId) => state.Copies.FirstOrDefault(c => c.RecordingId == recordingId);
-    public bool Full => state.Copies.Count >= 25;
+    public bool Full => state.Copies.Count >= OfflineRules.PerDevice;
     public bool PlanOver => OfflineRules.PlanEnded(state.Plan, Clock);
     /// <summary>Watchable on disk: its pass answers and the plan has not ended.</summary>
     public bool Playable(string recordingId) => OfflineRules.Playable(Copy(recordingId), Clock) && !PlanOver;
@@ -265,7 +265,7 @@ public sealed class OfflineLibrary
         var renewed = new Dictionary<string, string>();
         var issued = new List<DateTimeOffset>();
         var revoked = new List<string>();
-        foreach (var batch in ids.Chunk(100))
+        foreach (var batch in ids.Chunk(OfflineRules.RenewBatch))
         {
             RenewOfflinePassesResponse answer;
             try { answer = await api.RenewOfflinePasses(deviceId, batch); }

@@ -30,7 +30,7 @@ public sealed record OfflinePass
 
     /// <summary>
     /// Absolute URL of the MASTER playlist for the downloaded recording — pointing
-    /// at this same deployment by construction. Offline the apostrophe server is
+    /// at this same deployment by construction. Offline the Broadcast server is
     /// gone, so this is streamed from the BFF's local cache rather than a CDN.
     /// </summary>
     public string PlaylistUrl { get; init; }
@@ -120,8 +120,8 @@ public sealed record OfflineCopy
     /// <summary>
     /// True while <see cref="PositionSeconds"/> is a local journey the viewer has not
     /// yet been able to reconcile to their watch history (saved offline, or could not
-    /// write through). The next time the apostrophe service is reachable and signed
-    /// in, <c>OfflineGate.FlushUnsentPositions</c> sends it and clears this — so Up
+    /// write through). The next time the Broadcast service is reachable and signed
+    /// in, <see cref="OfflineLibrary.SendPositions"/> sends it and clears this — so Up
     /// Next still moves the episode on, exactly as it would have online.
     /// </summary>
     public bool PositionUnsent { get; init; }

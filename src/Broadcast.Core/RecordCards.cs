@@ -246,14 +246,13 @@ public static class RecordCards
         var n = TimeZoneInfo.ConvertTime(now, zone).DateTime;
         string clock = a.ToString("h:mm tt", US);
         int days = (int)(a.Date - n.Date).TotalDays;
-        string day = days switch
+        return days switch
         {
             <= 0 => clock,
             1 => "Tomorrow " + clock,
             >1 and <7 => a.ToString("ddd", US) + " " + clock,
             _ => a.ToString("MMM d", US) + " " + clock,
         };
-        return day;
     }
 
     static string ExactClock(DateTimeOffset at, TimeZoneInfo zone) =>
@@ -265,14 +264,13 @@ public static class RecordCards
         var n = TimeZoneInfo.ConvertTime(now, zone).DateTime;
         int days = (int)(n.Date - t.Date).TotalDays;
         string clock = t.ToString("h:mm tt", US);
-        string day = days switch
+        return days switch
         {
             <= 0 => clock,
             1 => "yesterday " + clock,
             >1 and <7 => t.ToString("dddd", US),
             _ => t.ToString("MMM d", US),
         };
-        return day;
     }
 
     static readonly CultureInfo US = CultureInfo.GetCultureInfo("en-US");

@@ -21,8 +21,8 @@ public static class ServiceTable
         new ServiceId("pluto_tv"), new ServiceId("tubi"), new ServiceId("philo"), new ServiceId("roku_channel"), new ServiceId("plex"),
     ];
 
-    // What each service costs a month, keyed by the service's raw id, with when the price was last checked
-    // where that's noted.
+    // What each service costs a month, keyed by the service's raw id, with the days of its free trial
+    // where it has one.
     public static readonly IReadOnlyDictionary<string, (string Monthly, int? TrialDays)> Prices =
         new Dictionary<string, (string Monthly, int? TrialDays)>
         {

@@ -904,10 +904,10 @@ internal sealed class FlyoutWindow : Window
 
     private static Grid Bar(double fraction, double height = 4)
     {
-        var fraction4 = Math.Clamp(fraction, 0, 1);
+        var clamped = Math.Clamp(fraction, 0, 1);
         var bar = new Grid { Height = height, CornerRadius = new CornerRadius(2), Background = Palette.Brush(0xFFFFFF, 0x1F) };
-        bar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(Math.Max(fraction4, 0.001), GridUnitType.Star) });
-        bar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(Math.Max(1 - fraction4, 0.001), GridUnitType.Star) });
+        bar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(Math.Max(clamped, 0.001), GridUnitType.Star) });
+        bar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(Math.Max(1 - clamped, 0.001), GridUnitType.Star) });
         bar.Children.Add(new Border { Background = new SolidColorBrush(Palette.Live), CornerRadius = new CornerRadius(2) });
         return bar;
     }

@@ -124,7 +124,7 @@ internal sealed class PlayerWindow : AppWindowBase
             player?.Dispose();
             player = new MediaPlayer { Source = MediaSource.CreateFromAdaptiveMediaSource(source), AutoPlay = true };
             var resume = which is { PositionSeconds: > 5 and var at, DurationSeconds: var length }
-                         && (length is not { } end || at < end - 30) ? at : 0;
+                         && (length is not { } end || at < end - StreamPlayback.WatchedTailSeconds) ? at : 0;
             player.MediaOpened += (p, _) =>
             { if (resume > 0) p.PlaybackSession.Position = TimeSpan.FromSeconds(resume); };
             player.MediaFailed += (_, _) => DispatcherQueue.TryEnqueue(Failed);

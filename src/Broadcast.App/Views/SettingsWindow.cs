@@ -202,7 +202,7 @@ internal sealed class SettingsWindow : AppWindowBase
         button.IsEnabled = model.CanSignOut;
         var note = model.CanSignOut
             ? "It stops recording here, and its service sign-ins are deleted."
-            : "Broadcast is recording on this PC. Sign out once it finishes.";
+            : AppModel.SignOutWhileRecording;
         p.Children.Add(Ui.Card(
             Ui.Line(null, Ui.Column(0, Ui.Text("Sign Out of This PC"), Ui.Caption(note, wrap: true)), button), null));
         if (model.SignOutError is { } error && model.CanSignOut)

@@ -118,9 +118,9 @@ internal sealed class StreamPlayerWindow : AppWindowBase
         state.VerticalAlignment = VerticalAlignment.Center;
 
         var transport = Ui.Row(20,
-            Plain(Glyphs.Back10, "Back 10 Seconds", () => Skip(-10)),
+            Plain(Glyphs.Back10, "Back 10 Seconds", () => Skip(-StreamPlayback.SkipSeconds)),
             playPause,
-            Plain(Glyphs.Forward10, "Forward 10 Seconds", () => Skip(10)));
+            Plain(Glyphs.Forward10, "Forward 10 Seconds", () => Skip(StreamPlayback.SkipSeconds)));
         transport.HorizontalAlignment = HorizontalAlignment.Center;
 
         var secondary = Ui.Row(12, jump, mute, Plain(Glyphs.FullScreen, "Full Screen", ToggleFullScreen));
@@ -354,7 +354,7 @@ internal sealed class StreamPlayerWindow : AppWindowBase
     {
         // A little short of the edge, so playback starts on a finished segment rather than
         // hunting for one that is still being written.
-        Seek(recorded - 3);
+        Seek(recorded - StreamPlayback.LatestHold);
         player?.Play();
     }
 
