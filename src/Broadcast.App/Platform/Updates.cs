@@ -68,7 +68,7 @@ internal sealed class Updates(AppModel model, string? feed, Action<string> log)
                 {
                     log($"installing update {r.Version}");
                     model.Quit();
-                    manager!.ApplyUpdatesAndRestart(r, ["--background"]);
+                    manager!.ApplyUpdatesAndRestart(r, [App.BackgroundArgument]);
                     return;
                 }
                 await Task.Delay(Retry);

@@ -112,12 +112,12 @@ internal sealed class WindowsSystem(Action activateApp) : ISystem
             return null;
         // The work area is in physical pixels; the sign-in window is
         // logical, so convert back with the same monitor's DPI.
-        double k = 1;
+        double scale = 1;
         if (Native.GetDpiForMonitor(Native.MonitorFromPoint(p, 2), 0, out var dpiX, out _) == 0
             && dpiX > 0)
-            k = dpiX / 96.0;
+            scale = dpiX / 96.0;
         var w = area.WorkArea;
-        return SignInWindow.Bounds(w.X / k, w.Y / k, w.Width / k, w.Height / k);
+        return SignInWindow.Bounds(w.X / scale, w.Y / scale, w.Width / scale, w.Height / scale);
     }
 
     public void BringToFront(int pid)

@@ -64,7 +64,7 @@ internal sealed class FlyoutWindow : Window
             model.QueryChanged();
         };
         search.KeyDown += OnSearchKey;
-        searchIcon = Ui.Icon("\uE721", 14, Palette.Secondary);
+        searchIcon = Ui.Icon(Ui.Glyph.Search, 14, Palette.Secondary);
         searchIcon.HorizontalAlignment = HorizontalAlignment.Right;
         searchIcon.Margin = new Thickness(0, 0, 10, 0);
         searchIcon.IsHitTestVisible = false;
@@ -574,9 +574,9 @@ internal sealed class FlyoutWindow : Window
         }
         else if (model.Offline is not null && recording.Status == "ready")
         {
-            var save = Ui.IconButton("\uE896", "Save to PC", () => model.SaveToPc(recording), 16);
+            var save = Ui.IconButton(Ui.Glyph.Download, "Save to PC", () => model.SaveToPc(recording), 16);
             save.Width = save.Height = 32;
-            save.Content = Ui.Icon("\uE896", 16, Palette.Link);
+            save.Content = Ui.Icon(Ui.Glyph.Download, 16, Palette.Link);
             trailing = save;
         }
         UIElement captionLine = copy is null ? Ui.Caption(directline) : SavedCaption(copy, recording.Episode?.Season, recording.Episode?.Episode);
@@ -599,27 +599,27 @@ internal sealed class FlyoutWindow : Window
     private MenuFlyout RowMenu(LibraryRecording r, OfflineCopy? copy, WatchRequest watch)
     {
         var menu = new MenuFlyout();
-        menu.Items.Add(MenuItem("Watch on This PC", "\uE7F8", () => model.WatchHere(watch)));
-        menu.Items.Add(MenuItem("Watch in Browser", "\uE774" /* Globe */, () => model.WatchInBrowser(r.Id)));
+        menu.Items.Add(MenuItem("Watch on This PC", Ui.Glyph.Laptop, () => model.WatchHere(watch)));
+        menu.Items.Add(MenuItem("Watch in Browser", Ui.Glyph.Globe, () => model.WatchInBrowser(r.Id)));
         if (model.CanDownload && r.Status == "ready")
         {
             menu.Items.Add(new MenuFlyoutSeparator());
             model.Downloads.TryGetValue(r.Id, out var progress);
             menu.Items.Add(progress is DownloadProgress.Done
-                ? MenuItem("Show in Folder", "\uE838", () => model.Download(r))
-                : MenuItem("Download", "\uE896", () => model.Download(r)));
+                ? MenuItem("Show in Folder", Ui.Glyph.Folder, () => model.Download(r))
+                : MenuItem("Download", Ui.Glyph.Download, () => model.Download(r)));
         }
         if (copy is not null)
         {
             menu.Items.Add(new MenuFlyoutSeparator());
             if (copy.State == OfflineState.Failed)
-                menu.Items.Add(MenuItem("Try Saving Again", "\uE72C" /* Refresh */, () => model.SaveToPc(r)));
-            menu.Items.Add(MenuItem("Remove from PC", "\uE74D" /* Delete */, () => model.RemoveFromPc(r.Id)));
+                menu.Items.Add(MenuItem("Try Saving Again", Ui.Glyph.Retry, () => model.SaveToPc(r)));
+            menu.Items.Add(MenuItem("Remove from PC", Ui.Glyph.Delete, () => model.RemoveFromPc(r.Id)));
         }
         else if (model.Offline is not null && r.Status == "ready")
         {
             menu.Items.Add(new MenuFlyoutSeparator());
-            menu.Items.Add(MenuItem("Save to PC", "\uE896", () => model.SaveToPc(r)));
+            menu.Items.Add(MenuItem("Save to PC", Ui.Glyph.Download, () => model.SaveToPc(r)));
         }
         return menu;
     }
@@ -646,7 +646,7 @@ internal sealed class FlyoutWindow : Window
                 return new ProgressRing { IsIndeterminate = false, Value = Math.Max(2, copy.Progress * 100), Width = 16, Height = 16 };
             case OfflineState.Saved:
                 // A quiet check: the copy is there, which is all a row has to say.
-                var check = Ui.Icon("\uEC61", 16, Palette.Ready);
+                var check = Ui.Icon(Ui.Glyph.Completed, 16, Palette.Ready);
                 ToolTipService.SetToolTip(check, "Saved");
                 return check;
             case OfflineState.Failed:
@@ -678,9 +678,9 @@ internal sealed class FlyoutWindow : Window
                 Margin);
             var button = Ui.RowButton(row, () => model.PlaySaved(copy.RecordingId), name);
             var menu = new MenuFlyout();
-            menu.Items.Add(MenuItem("Play", "\uE768" /* Play */, () => model.PlaySaved(copy.RecordingId)));
+            menu.Items.Add(MenuItem("Play", Ui.Glyph.Play, () => model.PlaySaved(copy.RecordingId)));
             menu.Items.Add(new MenuFlyoutSeparator());
-            menu.Items.Add(MenuItem("Remove from PC", "\uE74D" /* Delete */, () => model.RemoveFromPc(copy.RecordingId)));
+            menu.Items.Add(MenuItem("Remove from PC", Ui.Glyph.Delete, () => model.RemoveFromPc(copy.RecordingId)));
             button.ContextFlyout = menu;
             body.Children.Add(button);
         }
@@ -718,7 +718,7 @@ internal sealed class FlyoutWindow : Window
     {
         if (model.OpenCollection is { } collection)
         {
-            var back = Ui.IconButton("\uE72B" /* Back */, "Back", model.CloseCollection, Margin);
+            var back = Ui.IconButton(Ui.Glyph.Back, "Back", model.CloseCollection, Margin);
             body.Children.Add(Ui.Line(back, Ui.Heading(collection), null, 4));
         }
         if (model.Results.Count == 0)
@@ -755,8 +755,8 @@ internal sealed class FlyoutWindow : Window
         UIElement trailing = null;
         if (row.Action is ResultRow.RowAction.Airing airing)
             trailing = airing.Scheduled
-                ? Ui.Row(4, Ui.Icon("\uE73E", Margin, Palette.Secondary), Ui.Caption("Scheduled"))
-                : model.IsAdded(row) ? Ui.Row(4, Ui.Icon("\uE73E", Margin, Palette.Secondary), Ui.Caption("Scheduled"))
+                ? Ui.Row(4, Ui.Icon(Ui.Glyph.Check, Margin, Palette.Secondary), Ui.Caption("Scheduled"))
+                : model.IsAdded(row) ? Ui.Row(4, Ui.Icon(Ui.Glyph.Check, Margin, Palette.Secondary), Ui.Caption("Scheduled"))
                 : Ui.Button("Record", () => model.RecordAiring(row, airing.Id), false, true);
         var copy = Ui.Text(row.Name, 14, row.Unavailable ? Palette.Tertiary : Palette.Primary);
         var meta = Ui.Caption(row.Meta, row.Unavailable ? Palette.Tertiary : null);
@@ -778,7 +778,7 @@ internal sealed class FlyoutWindow : Window
         body.Children.Add(TitleHeader(show.Name, show.PosterUrl, show.Service, show.Facts,
             Ui.Row(8,
                 show.AllOn ? Disabled("Recording All") : Ui.Button("Record All", () => model.RecordAll(confirmed: false), prominent: true),
-                !show.NewEpisodesOn ? Ui.Button("New Episodes", () => model.RecordNewEpisodes()) : Ui.Row(4, Ui.Icon("\uE73E", Margin, Palette.Secondary), Ui.Caption("New Episodes")))));
+                !show.NewEpisodesOn ? Ui.Button("New Episodes", () => model.RecordNewEpisodes()) : Ui.Row(4, Ui.Icon(Ui.Glyph.Check, Margin, Palette.Secondary), Ui.Caption("New Episodes")))));
         if (model.ConfirmRecordAll is { } confirm)
         {
             var dialog = Ui.Column(8,
@@ -809,7 +809,7 @@ internal sealed class FlyoutWindow : Window
         {
             UIElement action = episode.Status is { } status ? EpisodeStatus(show, episode, status)
                 : !model.IsAdded(episode) ? EpisodeButton("Record", () => model.RecordEpisode(episode.Id))
-                : Ui.Row(6, Ui.Icon("\uE73E", 14, Palette.Secondary), Ui.Text("Added", 14, Palette.Secondary));
+                : Ui.Row(6, Ui.Icon(Ui.Glyph.Check, 14, Palette.Secondary), Ui.Text("Added", 14, Palette.Secondary));
             if (action is FrameworkElement e) e.HorizontalAlignment = HorizontalAlignment.Right;
             // The status slot has one minimum width whatever it holds, so the
             // action column lines up from row to row.
@@ -858,13 +858,13 @@ internal sealed class FlyoutWindow : Window
         switch (card.Button)
         {
             case RecordCard.Action.Watch:
-                copy.Children.Add(CardButton("\uE7F8", card.ButtonLabel ?? "Watch on This PC", () => model.WatchHere(watch)));
+                copy.Children.Add(CardButton(Ui.Glyph.Laptop, card.ButtonLabel ?? "Watch on This PC", () => model.WatchHere(watch)));
                 break;
             case RecordCard.Action.WatchLater:
-                copy.Children.Add(CardButton("\uE7F8", card.ButtonLabel ?? "Watch on This PC", null));
+                copy.Children.Add(CardButton(Ui.Glyph.Laptop, card.ButtonLabel ?? "Watch on This PC", null));
                 break;
             case RecordCard.Action.TryAgain:
-                copy.Children.Add(CardButton("\uE72C", card.ButtonLabel ?? "Try Again", tryAgain));
+                copy.Children.Add(CardButton(Ui.Glyph.Retry, card.ButtonLabel ?? "Try Again", tryAgain));
                 break;
             case RecordCard.Action.Connect when card.ConnectService is { } service:
                 copy.Children.Add(CardButton(null, card.ButtonLabel ?? "Connect", () => model.Connect(service, ConnectOrigin.WhenNeeded)));
@@ -874,7 +874,7 @@ internal sealed class FlyoutWindow : Window
         // browser (PRD 6.3).
         if (card.Button == RecordCard.Action.Watch)
         {
-            var alsoWeb = CardButton("\uE774" /* Globe */, "Watch in Browser", () => model.WatchInBrowser(card.RecordingId));
+            var alsoWeb = CardButton(Ui.Glyph.Globe, "Watch in Browser", () => model.WatchInBrowser(card.RecordingId));
             alsoWeb.Style = null;
             alsoWeb.Margin = new Thickness(0, -6, 0, 0);
             copy.Children.Add(alsoWeb);
@@ -929,8 +929,8 @@ internal sealed class FlyoutWindow : Window
     private SplitButton WatchSplit(WatchRequest watch)
     {
         var menu = new MenuFlyout();
-        menu.Items.Add(MenuItem("Watch on This PC", "\uE7F8", () => model.WatchHere(watch)));
-        menu.Items.Add(MenuItem("Watch in Browser", "\uE774" /* Globe */, () => model.WatchInBrowser(watch.RecordingId)));
+        menu.Items.Add(MenuItem("Watch on This PC", Ui.Glyph.Laptop, () => model.WatchHere(watch)));
+        menu.Items.Add(MenuItem("Watch in Browser", Ui.Glyph.Globe, () => model.WatchInBrowser(watch.RecordingId)));
         var split = new SplitButton { Content = "Watch", Flyout = menu, MinHeight = 28, Height = 28, Padding = new Thickness(Margin, 3, 8, 4) };
         split.Click += (_, _) => model.WatchHere(watch);
         AutomationProperties.SetName(split, "Watch on This PC");
@@ -957,7 +957,7 @@ internal sealed class FlyoutWindow : Window
     /// with them rather than stacking under the back button (mockup frames 3, 8, 9).
     private UIElement TitleHeader(string name, string poster, ServiceId service, string facts, UIElement actions)
     {
-        var back = Ui.IconButton("\uE76B", "Back", model.Back, Margin);
+        var back = Ui.IconButton(Ui.Glyph.ChevronBack, "Back", model.Back, Margin);
         back.Width = back.Height = 28;
         back.VerticalAlignment = VerticalAlignment.Top;
         var text = Ui.Column(8,
@@ -995,15 +995,15 @@ internal sealed class FlyoutWindow : Window
         var library = new HyperlinkButton { Content = Ui.Row(8, Ui.AppIcon(20), Ui.Caption("Open Library on the Web")), Padding = new Thickness(0) };
         library.Click += (_, _) => model.Open(model.Config.LibraryUrl);
         var menu = new MenuFlyout();
-        menu.Items.Add(MenuItem("Account", "\uE77B" /* Contact */, model.OpenAccount));
+        menu.Items.Add(MenuItem("Account", Ui.Glyph.Person, model.OpenAccount));
         menu.Items.Add(new MenuFlyoutSeparator());
-        menu.Items.Add(MenuItem("Quit Broadcast", "\uE7E8" /* PowerButton */, shell.Quit));
-        var more = Ui.IconButton("\uE712", "More", delegate { }, 16);
+        menu.Items.Add(MenuItem("Quit Broadcast", Ui.Glyph.Power, shell.Quit));
+        var more = Ui.IconButton(Ui.Glyph.More, "More", delegate { }, 16);
         more.Flyout = menu;
         var links = Ui.Row(2,
-            Ui.IconButton("\uECC8", "Add a Service", shell.ShowServices, 16),
-            Ui.IconButton("\uE946", "How It Works", shell.ShowHowItWorks, 16),
-            Ui.IconButton("\uE713", "Settings", () => shell.ShowSettings(SettingsWindow.Section.General), 16),
+            Ui.IconButton(Ui.Glyph.Add, "Add a Service", shell.ShowServices, 16),
+            Ui.IconButton(Ui.Glyph.Info, "How It Works", shell.ShowHowItWorks, 16),
+            Ui.IconButton(Ui.Glyph.Settings, "Settings", () => shell.ShowSettings(SettingsWindow.Section.General), 16),
             more);
         var footer = Ui.Line(null, library, links, Margin);
         footer.Background = new SolidColorBrush(Palette.FooterFill);   // the footer's own band

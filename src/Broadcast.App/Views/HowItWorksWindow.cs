@@ -44,7 +44,7 @@ sealed class HowItWorksWindow : AppWindowBase
         var steps = Ui.Column(spacing: 16);
         foreach (var (glyph, heading, detail) in new[]
         {
-            ("\uE7C8", "Record from anywhere", "Pick something on your iPhone, the web or here. Your PC records it."),
+            (Ui.Glyph.Record, "Record from anywhere", "Pick something on your iPhone, the web or here. Your PC records it."),
             ("\uE714", "Watch on any screen", "Recordings land in your library on iPhone, the web and this PC."),
             ("\uE72E", "Your sign-ins stay on this PC", "Sign in to each service once, here. Broadcast never sees your passwords."),
             ("\uEA8F", "It keeps you posted", "A notification when something's ready, or when a service signs you out."),
@@ -88,7 +88,7 @@ sealed class HowItWorksWindow : AppWindowBase
         rules.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         rules.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-        var dos = Rules("Do", Palette.Ready, "\uEC61",
+        var dos = Rules("Do", Palette.Ready, Ui.Glyph.Completed,
             ("Leave your PC on and plugged in.", "Recordings wait while it sleeps."),
             ("Use your PC as usual.", "Recording is silent and hidden."),
             ("Keep Google Chrome installed.", "Broadcast records with it."));

@@ -53,7 +53,7 @@ internal sealed class ServiceListView
             list.Children.Add(Ui.Caption($"No services match “{search.Text.Trim()}”", Palette.Secondary));
 
         Section("Connected", shown.Connected, footnote is not null && huluConnected ? footnote : null);
-        Section("Free Services", shown.Free, "Free with ads and ready to record. Nothing to sign in to.");
+        Section("Free Services", shown.Free, ServiceRow.FreeFootnote);
         Section("Add a Service", shown.Add, footnote is not null && !huluConnected ? footnote : null);
     }
 

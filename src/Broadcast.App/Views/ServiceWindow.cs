@@ -94,9 +94,9 @@ internal sealed class ServiceWindow : AppWindowBase
                 Button download = null;
                 if (model.CanDownload)
                 {
-                    download = Ui.IconButton("\uE896", "Download", () => model.Download(recording), 16);
+                    download = Ui.IconButton(Ui.Glyph.Download, "Download", () => model.Download(recording), 16);
                     download.Width = download.Height = 32;
-                    download.Content = Ui.Icon("\uE896", 16, Palette.Link);
+                    download.Content = Ui.Icon(Ui.Glyph.Download, 16, Palette.Link);
                 }
 
                 panel.Children.Add(Item(recording.Episode?.StillUrl ?? recording.Title.BackdropUrl,

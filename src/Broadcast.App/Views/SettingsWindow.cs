@@ -51,9 +51,9 @@ internal sealed class SettingsWindow : AppWindowBase
 
         foreach (var (item, title, glyph) in new (Section, string, string)[]
         {
-            (Section.General, "General", "\uE713"),
-            (Section.Services, "Services", "\uE8B2"),
-            (Section.Account, "Account", "\uE77B"),
+            (Section.General, "General", Ui.Glyph.Settings),
+            (Section.Services, "Services", Ui.Glyph.Services),
+            (Section.Account, "Account", Ui.Glyph.Person),
         })
         {
             nav.MenuItems.Add(new NavigationViewItem

@@ -62,7 +62,7 @@ internal sealed class SignInPromptWindow : AppWindowBase
             Ui.Text(SignInWords.Title(service), 14, weight: FontWeights.SemiBold)));
         panel.Children.Add(Ui.Line(
             model.SignInStep is SignInStep.SigningIn or SignInStep.Finishing
-                ? Ui.Spinner() : Ui.Icon("\uE783", 14, Palette.Warning),
+                ? Ui.Spinner() : Ui.Icon(Ui.Glyph.Warning, 14, Palette.Warning),
             Ui.Text(SignInWords.Detail(service, model.SignInStep ?? SignInStep.SigningIn),
                     14, Palette.Secondary),
             spacing: 8));
@@ -173,7 +173,7 @@ internal sealed class SignInPromptWindow : AppWindowBase
     }
 
     private static UIElement Step(string text, bool done) => Ui.Row(10,
-        Ui.Icon("\uEC61", 16, done ? Palette.Ready : Palette.Tertiary),
+        Ui.Icon(Ui.Glyph.Completed, 16, done ? Palette.Ready : Palette.Tertiary),
         Ui.Text(text, 14, null, done ? FontWeights.SemiBold : null, false));
 
     private sealed record Footer(UIElement? Leading, Button Button);
