@@ -187,7 +187,7 @@ internal sealed class App : Application, IShell, IXamlMetadataProvider
     private void OpenMain()
     {
         if (model.Onboarding) ShowWelcome();
-        else flyout.ShowFlyout(center: true);
+        else flyout.ShowFlyout(focusSearch: true);
     }
 
     private void OpenLink(string text)
@@ -198,7 +198,7 @@ internal sealed class App : Application, IShell, IXamlMetadataProvider
         {
             case AppLink.LinkAction.SignIn: ShowWelcome(); break;
             case AppLink.LinkAction.ConnectService connect: model.Connect(connect.Service); break;
-            default: flyout.ShowFlyout(center: true); break;
+            default: flyout.ShowFlyout(focusSearch: true); break;
         }
     }
 
@@ -210,8 +210,8 @@ internal sealed class App : Application, IShell, IXamlMetadataProvider
             case "watch" when a.TryGetValue("recording", out var id): model.Open(model.Config.WatchUrl(id)); break;
             case "connect" when a.TryGetValue("service", out var service): model.Connect(new ServiceId(service)); break;
             case "reveal" when a.TryGetValue("file", out var path): model.RevealDownload(new DownloadedFile("", "", path)); break;
-            case "play" when a.TryGetValue("file", out var path2) && File.Exists(path2) && path2.EndsWith(".mp4", StringComparison.OrdinalIgnoreCase):
-                Process.Start(new ProcessStartInfo(path2) { UseShellExecute = true });
+            case "play" when a.TryGetValue("file", out var file) && File.Exists(file) && file.EndsWith(".mp4", StringComparison.OrdinalIgnoreCase):
+                Process.Start(new ProcessStartInfo(file) { UseShellExecute = true });
                 break;
             case "later": break;
             default: OpenMain(); break;
@@ -291,12 +291,12 @@ internal sealed class App : Application, IShell, IXamlMetadataProvider
     {
         if (welcome?.AppWindow.IsVisible == true) { welcome.Present(); return; }
         if (settings?.AppWindow.IsVisible == true) { settings.Present(); return; }
-        flyout.ShowFlyout(center: false);
+        flyout.ShowFlyout(focusSearch: false);
     }
 
     private void ShowWelcome() { (welcome ??= new WelcomeWindow(model)).Present(); }
 
-    public void ShowFlyout() => flyout.ShowFlyout(center: true);
+    public void ShowFlyout() => flyout.ShowFlyout(focusSearch: true);
 
     public void ShowServices()
     {

@@ -116,9 +116,9 @@ public static class OfflineRules
             OfflineState.Queued      => "Waiting to save",
             OfflineState.Saving      => "Saving to PC · " + $"{(int)Math.Floor(copy.Progress * 100)}%"
                                         + (Bytes(copy.SizeBytes) is { } size ? " of " + size : ""),
-            OfflineState.Failed      => "Couldn't save to PC",
-            OfflineState.Expired     => "Connect to the internet to watch",
-            _                        => copy.PassExpiresAt is { } ends ? "On this PC · Until " + ShortDate(ends, zone) : "On this PC",
+            OfflineState.Failed      => OfflineWords.Failed,
+            OfflineState.Expired     => OfflineWords.Expired,
+            _                        => copy.PassExpiresAt is { } ends ? "On this PC · Until " + ShortDate(ends, zone) : OfflineWords.OnThisPc,
         };
 
     /// <summary>
@@ -126,7 +126,7 @@ public static class OfflineRules
     /// </summary>
     public static string PlayerLine(OfflineCopy copy, TimeZoneInfo? zone = null)
     {
-        if (copy.PassExpiresAt is not { } ends) return "On this PC";
+        if (copy.PassExpiresAt is not { } ends) return OfflineWords.OnThisPc;
         return "On this PC · Plays offline until " + ShortDate(ends, zone);
     }
 

@@ -185,7 +185,7 @@ internal sealed class FlyoutWindow : Window
         ShowFlyout();
     }
 
-    public void ShowFlyout(bool center = true)
+    public void ShowFlyout(bool focusSearch = true)
     {
         focused = false;
         Render();
@@ -193,7 +193,7 @@ internal sealed class FlyoutWindow : Window
         AppWindow.Show(activateWindow: true);
         Activate();
         WindowTools.Foreground(this);
-        if (center) search.Focus(FocusState.Programmatic);
+        if (focusSearch) search.Focus(FocusState.Programmatic);
     }
 
     public void Hide()
@@ -554,9 +554,9 @@ internal sealed class FlyoutWindow : Window
         string art = recording.Episode?.StillUrl ?? recording.Title.BackdropUrl ?? recording.Title.ArtworkUrl;
         var copy = model.Offline?.Copy(recording.Id);
         // The saved copy wins over the remote row's lighter detail (what you have is what counts).
-        string directline = Words.RecordedDetail(recording);
+        string detailLine = Words.RecordedDetail(recording);
         if (Words.Ago(LibraryRows.RecordedAt(recording), DateTimeOffset.Now) is { } ago)
-            directline = $"{directline} · {ago}";
+            detailLine = $"{detailLine} · {ago}";
         // On this machine: an in-flight download wins the trailing slot over Save to PC.
         UIElement trailing = null;
         model.Downloads.TryGetValue(recording.Id, out var progress);
@@ -574,12 +574,12 @@ internal sealed class FlyoutWindow : Window
         }
         else if (model.Offline is not null && recording.Status == "ready")
         {
-            var save = Ui.IconButton(Ui.Glyph.Download, "Save to PC", () => model.SaveToPc(recording), 16);
+            var save = Ui.IconButton(Ui.Glyph.Download, OfflineWords.Save, () => model.SaveToPc(recording), 16);
             save.Width = save.Height = 32;
             save.Content = Ui.Icon(Ui.Glyph.Download, 16, Palette.Link);
             trailing = save;
         }
-        UIElement captionLine = copy is null ? Ui.Caption(directline) : SavedCaption(copy, recording.Episode?.Season, recording.Episode?.Episode);
+        UIElement captionLine = copy is null ? Ui.Caption(detailLine) : SavedCaption(copy, recording.Episode?.Season, recording.Episode?.Episode);
         var row = Ui.Line(
             Ui.Picture(art, 64, 36, 4, recording.Title.Name),
             Ui.Column(0, Ui.Text(name), captionLine),
@@ -599,8 +599,8 @@ internal sealed class FlyoutWindow : Window
     private MenuFlyout RowMenu(LibraryRecording r, OfflineCopy? copy, WatchRequest watch)
     {
         var menu = new MenuFlyout();
-        menu.Items.Add(MenuItem("Watch on This PC", Ui.Glyph.Laptop, () => model.WatchHere(watch)));
-        menu.Items.Add(MenuItem("Watch in Browser", Ui.Glyph.Globe, () => model.WatchInBrowser(r.Id)));
+        menu.Items.Add(MenuItem(StreamPlayback.WatchHere, Ui.Glyph.Laptop, () => model.WatchHere(watch)));
+        menu.Items.Add(MenuItem(StreamPlayback.WatchInBrowser, Ui.Glyph.Globe, () => model.WatchInBrowser(r.Id)));
         if (model.CanDownload && r.Status == "ready")
         {
             menu.Items.Add(new MenuFlyoutSeparator());
@@ -613,13 +613,13 @@ internal sealed class FlyoutWindow : Window
         {
             menu.Items.Add(new MenuFlyoutSeparator());
             if (copy.State == OfflineState.Failed)
-                menu.Items.Add(MenuItem("Try Saving Again", Ui.Glyph.Retry, () => model.SaveToPc(r)));
-            menu.Items.Add(MenuItem("Remove from PC", Ui.Glyph.Delete, () => model.RemoveFromPc(r.Id)));
+                menu.Items.Add(MenuItem(OfflineWords.Retry, Ui.Glyph.Retry, () => model.SaveToPc(r)));
+            menu.Items.Add(MenuItem(OfflineWords.Remove, Ui.Glyph.Delete, () => model.RemoveFromPc(r.Id)));
         }
         else if (model.Offline is not null && r.Status == "ready")
         {
             menu.Items.Add(new MenuFlyoutSeparator());
-            menu.Items.Add(MenuItem("Save to PC", Ui.Glyph.Download, () => model.SaveToPc(r)));
+            menu.Items.Add(MenuItem(OfflineWords.Save, Ui.Glyph.Download, () => model.SaveToPc(r)));
         }
         return menu;
     }
@@ -647,7 +647,7 @@ internal sealed class FlyoutWindow : Window
             case OfflineState.Saved:
                 // A quiet check: the copy is there, which is all a row has to say.
                 var check = Ui.Icon(Ui.Glyph.Completed, 16, Palette.Ready);
-                ToolTipService.SetToolTip(check, "Saved");
+                ToolTipService.SetToolTip(check, OfflineWords.Saved);
                 return check;
             case OfflineState.Failed:
                 var library = model.Library;
@@ -661,10 +661,10 @@ internal sealed class FlyoutWindow : Window
     /// The copies saved on this PC, each playable from its row or its menu.
     private void RenderSaved(IReadOnlyList<OfflineCopy> copies, bool offlineNote)
     {
-        body.Children.Add(SectionTitle("On This PC"));
+        body.Children.Add(SectionTitle(OfflineWords.Section));
         if (offlineNote)
         {
-            var note = Ui.Caption("You're offline. Recordings on this PC still play.", wrap: true);
+            var note = Ui.Caption(OfflineWords.OfflineNote, wrap: true);
             note.Margin = new Thickness(8, 0, 8, 8);
             body.Children.Add(note);
         }
@@ -678,9 +678,9 @@ internal sealed class FlyoutWindow : Window
                 Margin);
             var button = Ui.RowButton(row, () => model.PlaySaved(copy.RecordingId), name);
             var menu = new MenuFlyout();
-            menu.Items.Add(MenuItem("Play", Ui.Glyph.Play, () => model.PlaySaved(copy.RecordingId)));
+            menu.Items.Add(MenuItem(OfflineWords.Play, Ui.Glyph.Play, () => model.PlaySaved(copy.RecordingId)));
             menu.Items.Add(new MenuFlyoutSeparator());
-            menu.Items.Add(MenuItem("Remove from PC", Ui.Glyph.Delete, () => model.RemoveFromPc(copy.RecordingId)));
+            menu.Items.Add(MenuItem(OfflineWords.Remove, Ui.Glyph.Delete, () => model.RemoveFromPc(copy.RecordingId)));
             button.ContextFlyout = menu;
             body.Children.Add(button);
         }
@@ -782,7 +782,7 @@ internal sealed class FlyoutWindow : Window
         if (model.ConfirmRecordAll is { } confirm)
         {
             var dialog = Ui.Column(8,
-                Ui.Text($"Record all {confirm.Item1} episodes? That's about {confirm.Item2} hours.", wrap: true),
+                Ui.Text($"Record all {confirm.Episodes} episodes? That's about {confirm.Hours} hours.", wrap: true),
                 Ui.Row(8,
                     Ui.Button("Record All", () => model.RecordAll(confirmed: true), prominent: true),
                     Ui.Button("Cancel", () => model.ConfirmRecordAll = null)));
@@ -798,7 +798,7 @@ internal sealed class FlyoutWindow : Window
             var box = new ComboBox { MinWidth = 110, Height = 32 };
             AutomationProperties.SetName(box, "Season");
             foreach (var (number, label) in show.Seasons) box.Items.Add(new ComboBoxItem { Content = label, Tag = number });
-            box.SelectedIndex = Math.Max(0, show.Seasons.ToList().FindIndex(s => s.Item1 == show.Season));
+            box.SelectedIndex = Math.Max(0, show.Seasons.ToList().FindIndex(s => s.Number == show.Season));
             box.SelectionChanged += (_, _) => { if (!rendering && box.SelectedItem is ComboBoxItem item && item.Tag is int number) model.ChooseSeason(number); };
             picker = box;
         }
@@ -858,10 +858,10 @@ internal sealed class FlyoutWindow : Window
         switch (card.Button)
         {
             case RecordCard.Action.Watch:
-                copy.Children.Add(CardButton(Ui.Glyph.Laptop, card.ButtonLabel ?? "Watch on This PC", () => model.WatchHere(watch)));
+                copy.Children.Add(CardButton(Ui.Glyph.Laptop, card.ButtonLabel ?? StreamPlayback.WatchHere, () => model.WatchHere(watch)));
                 break;
             case RecordCard.Action.WatchLater:
-                copy.Children.Add(CardButton(Ui.Glyph.Laptop, card.ButtonLabel ?? "Watch on This PC", null));
+                copy.Children.Add(CardButton(Ui.Glyph.Laptop, card.ButtonLabel ?? StreamPlayback.WatchHere, null));
                 break;
             case RecordCard.Action.TryAgain:
                 copy.Children.Add(CardButton(Ui.Glyph.Retry, card.ButtonLabel ?? "Try Again", tryAgain));
@@ -874,7 +874,7 @@ internal sealed class FlyoutWindow : Window
         // browser (PRD 6.3).
         if (card.Button == RecordCard.Action.Watch)
         {
-            var alsoWeb = CardButton(Ui.Glyph.Globe, "Watch in Browser", () => model.WatchInBrowser(card.RecordingId));
+            var alsoWeb = CardButton(Ui.Glyph.Globe, StreamPlayback.WatchInBrowser, () => model.WatchInBrowser(card.RecordingId));
             alsoWeb.Style = null;
             alsoWeb.Margin = new Thickness(0, -6, 0, 0);
             copy.Children.Add(alsoWeb);
@@ -929,11 +929,11 @@ internal sealed class FlyoutWindow : Window
     private SplitButton WatchSplit(WatchRequest watch)
     {
         var menu = new MenuFlyout();
-        menu.Items.Add(MenuItem("Watch on This PC", Ui.Glyph.Laptop, () => model.WatchHere(watch)));
-        menu.Items.Add(MenuItem("Watch in Browser", Ui.Glyph.Globe, () => model.WatchInBrowser(watch.RecordingId)));
+        menu.Items.Add(MenuItem(StreamPlayback.WatchHere, Ui.Glyph.Laptop, () => model.WatchHere(watch)));
+        menu.Items.Add(MenuItem(StreamPlayback.WatchInBrowser, Ui.Glyph.Globe, () => model.WatchInBrowser(watch.RecordingId)));
         var split = new SplitButton { Content = "Watch", Flyout = menu, MinHeight = 28, Height = 28, Padding = new Thickness(Margin, 3, 8, 4) };
         split.Click += (_, _) => model.WatchHere(watch);
-        AutomationProperties.SetName(split, "Watch on This PC");
+        AutomationProperties.SetName(split, StreamPlayback.WatchHere);
         return split;
     }
 

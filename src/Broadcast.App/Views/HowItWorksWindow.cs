@@ -67,7 +67,7 @@ sealed class HowItWorksWindow : AppWindowBase
 
         // One for each of the three icon states, in the same order as the tray.
         var states = new Grid { ColumnSpacing = 8, Margin = new Thickness(0, 12, 0, 0) };
-        foreach (var (title_, detail_, accent) in new[]
+        foreach (var (label, caption, accent) in new[]
         {
             ("Ready", "Waiting to record", (Windows.UI.Color?)null),
             ("Recording", "Keep your PC on", null),
@@ -76,7 +76,7 @@ sealed class HowItWorksWindow : AppWindowBase
         {
             states.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             var column = Ui.Card(Ui.Line(TrayMark(states.ColumnDefinitions.Count - 1),
-                Ui.Column(spacing: 0, Ui.Text(title_, 14), Ui.Caption(detail_, Palette.Tertiary)), spacing: 12),
+                Ui.Column(spacing: 0, Ui.Text(label, 14), Ui.Caption(caption, Palette.Tertiary)), spacing: 12),
                 padding: new Thickness(12));
             Grid.SetColumn(column, states.ColumnDefinitions.Count - 1);
             states.Children.Add(column);

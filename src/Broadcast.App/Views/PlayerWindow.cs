@@ -98,14 +98,14 @@ internal sealed class PlayerWindow : AppWindowBase
         try
         {
             // The playlist first: it is what names the rest of the files.
-            var index = saver.Read(recording, "index.m3u8") ?? throw new FileNotFoundException();
+            var index = saver.Read(recording, OfflineSaver.PlaylistName) ?? throw new FileNotFoundException();
             var input = new InMemoryRandomAccessStream();
             await input.WriteAsync(index.AsBuffer());
             input.Seek(0);
             if (id != load) { input.Dispose(); return; }
 
             var created = await AdaptiveMediaSource.CreateFromStreamAsync(input,
-                new Uri(Host + recording + "/index.m3u8"), "application/vnd.apple.mpegurl");
+                new Uri(Host + recording + "/" + OfflineSaver.PlaylistName), "application/vnd.apple.mpegurl");
             if (id != load) { created.MediaSource?.Dispose(); input.Dispose(); return; }
             stream = input;
             if (created.Status != AdaptiveMediaSourceCreationStatus.Success)

@@ -24,8 +24,6 @@ internal sealed class SettingsWindow : AppWindowBase
     ServiceListView? serviceList;
     Section section;
 
-    const string ChromeDownload = "https://www.google.com/chrome/";
-
     public SettingsWindow(AppModel model) : base(820, 560, resizable: true)
     {
         this.model = model;
@@ -170,7 +168,7 @@ internal sealed class SettingsWindow : AppWindowBase
             ? Ui.Row(8, Ui.Dot(Palette.Ready), Ui.Text("Installed", color: Palette.Secondary))
             : Ui.Row(12,
                 Ui.Row(8, Ui.Dot(Palette.Attention), Ui.Text("Not Installed", color: Palette.Secondary)),
-                Ui.Button("Get Chrome", () => model.Open(new Uri(ChromeDownload))));
+                Ui.Button("Get Chrome", () => model.Open(AppConfig.ChromeDownloadUrl)));
 
         p.Children.Add(Facts(
             ("This PC", Ui.Text(Environment.MachineName, color: Palette.Secondary)),

@@ -97,7 +97,7 @@ internal sealed class SignInPromptWindow : AppWindowBase
         if (flow.Stage == ConnectStage.ChooseProfile)
         {
             panel.Children.Add(Centered(Ui.Text(
-                "Choose the Profile We Record From",
+                ConnectWords.ChooseTitle,
                 20, weight: FontWeights.SemiBold), 12));
             panel.Children.Add(Centered(Ui.Text(
                 ConnectWords.ChooseLine(flow.Service), 14, Palette.Secondary), 6));
@@ -110,9 +110,9 @@ internal sealed class SignInPromptWindow : AppWindowBase
                 var label = Ui.Column(0,
                     Ui.Text(profile.Name, 14, null, null, false));
                 if (profile.Locked)
-                    label.Children.Add(Ui.Caption("PIN locked", Palette.Tertiary));
+                    label.Children.Add(Ui.Caption(ConnectWords.LockedLine, Palette.Tertiary));
                 else if (profile.Kids)
-                    label.Children.Add(Ui.Caption("Only kids' titles can be recorded", Palette.Tertiary));
+                    label.Children.Add(Ui.Caption(ConnectWords.KidsLine, Palette.Tertiary));
 
                 var name = profile.Name;
                 var choice = new RadioButton
@@ -148,7 +148,7 @@ internal sealed class SignInPromptWindow : AppWindowBase
             if (ConnectWords.SharedLine(flow.Service) is { } shared)
                 panel.Children.Add(Centered(Ui.Text(shared, 14, Palette.Secondary), 6));
 
-            var items = Ui.Column(10, Step("Account confirmed", done: false));
+            var items = Ui.Column(10, Step(ConnectWords.AccountConfirmed, done: false));
             if (flow.Chosen is { } chosen && flow.Profiles.Count > 0)
                 items.Children.Add(Step(ConnectWords.ProfileChosen(chosen), done: false));
             items.Children.Add(Step(ConnectWords.Ready(flow.Service), done: true));

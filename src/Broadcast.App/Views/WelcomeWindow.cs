@@ -23,7 +23,7 @@ internal sealed class WelcomeWindow : AppWindowBase
     private readonly TextBox code;
     private OnboardingStep? shown;
 
-    public WelcomeWindow(AppModel model) : base(width: 560, height: 480, resizable: false)
+    public WelcomeWindow(AppModel model) : base(width: WelcomeWidth, height: 480, resizable: false)
     {
         this.model = model;
         email = new TextBox
@@ -225,8 +225,8 @@ internal sealed class WelcomeWindow : AppWindowBase
         // with a dot in front when it asks for one.
         UIElement? detail = row.Status == ServiceRow.Kind.Reconnect
             ? Ui.Caption("Signed out. Its recordings are waiting.", Palette.Warning)
-            : row.Detail is not (var words, var verb) ? null
-            : verb ? Ui.Row(6, Ui.Dot(Palette.Ready), Ui.Caption(words, Palette.Secondary))
+            : row.Detail is not (var words, var dot) ? null
+            : dot ? Ui.Row(6, Ui.Dot(Palette.Ready), Ui.Caption(words, Palette.Secondary))
             : Ui.Caption(words, Palette.Secondary);
         var text = Ui.Column(2, Ui.Text(row.Service.Name, 14), detail!);
         var check = Ui.Row(8,
@@ -235,7 +235,7 @@ internal sealed class WelcomeWindow : AppWindowBase
         // A spinner while this service, or one sharing the sign-in being
         // disconnected, is busy.
         var working = model.Connecting == row.Service
-            || (model.Disconnecting is { } took && DisconnectWords.Sharing(took).Contains(row.Service));
+            || (model.Disconnecting is { } disconnecting && DisconnectWords.Sharing(disconnecting).Contains(row.Service));
         UIElement? action = working ? Ui.Spinner($"Signing in to {row.Service.Name}")
             : row.Status switch
             {
