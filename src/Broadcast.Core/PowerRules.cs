@@ -48,9 +48,9 @@ public sealed class PowerDrainWatch
         }
 
         samples.RemoveAll(s => now - s.At > Window);
-        if (samples.Count == 0 || now - samples[^1].At >= Spacing || samples[^1].Percent != (int)percent)
+        if (samples.Count == 0 || now - samples[^1].At >= Spacing || samples[^1].Percent != percent)
             samples.Add((now, (int)percent));
 
-        return samples.Count > 0 && samples.Max(s => s.Percent) - (int)percent >= Drop;
+        return samples.Count > 0 && samples.Max(s => s.Percent) - percent >= Drop;
     }
 }

@@ -61,7 +61,7 @@ public static class RecordCards
     {
         var r = Pick(mine.Where(x => x.EpisodeIdOrNull == episodeId));
         if (r is null) return null;
-        var expected = r.Capture?.ExpectedSeconds is > 0 ? r.Capture.ExpectedSeconds : runtimeSeconds is > 0 ? (double?)runtimeSeconds.Value : null;
+        var expected = r.Capture?.ExpectedSeconds is > 0 ? r.Capture.ExpectedSeconds : runtimeSeconds is > 0 ? runtimeSeconds : null;
         return Card(r, queue, service, runtimeSeconds, now, zone ?? TimeZoneInfo.Local) with { ExpectedSeconds = expected };
     }
 
@@ -74,7 +74,7 @@ public static class RecordCards
     static RecordCard Card(TitleMine.Recording r, RecordQueueResponse? queue, ServiceId service,
         int? runtime, DateTimeOffset now, TimeZoneInfo zone)
     {
-        var expected = r.Capture?.ExpectedSeconds is > 0 ? r.Capture.ExpectedSeconds : runtime is > 0 ? (double?)runtime.Value : null;
+        var expected = r.Capture?.ExpectedSeconds is > 0 ? r.Capture.ExpectedSeconds : runtime is > 0 ? runtime : null;
         string? Clock(DateTimeOffset? at) => at is { } a ? ClockWords(a, now, zone) : null;
 
         switch (r.Status)
