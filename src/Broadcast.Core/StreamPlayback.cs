@@ -132,8 +132,8 @@ public static class StreamPlayback
     {
         var parts = new List<string>();
         if (service is { } channel) parts.Add(channel.Name);
-        if (live) parts.Add(expected is { } k && k > recorded
-            ? "Recording, done about " + RecordCards.ClockWords(now.AddSeconds(k - recorded), now, zone ?? TimeZoneInfo.Local)
+        if (live) parts.Add(expected is { } length && length > recorded
+            ? "Recording, done about " + RecordCards.ClockWords(now.AddSeconds(length - recorded), now, zone ?? TimeZoneInfo.Local)
             : "Recording");
         return string.Join(" · ", parts);
     }
