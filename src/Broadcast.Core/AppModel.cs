@@ -1129,6 +1129,7 @@ public sealed class AppModel
             }
             catch (Exception error) { Report(error); return; }
         }
+        if (Show?.TitleId != showPage.TitleId) return;
         Show = ShowPage.From(title, season, Queue, Now());
     }
 

@@ -177,11 +177,15 @@ public sealed class ChildTransport : IEngineTransport
         try
         {
             if (!process.Start())
+            {
+                process.Dispose();
                 return null;
+            }
         }
         catch (Exception error) when (error is System.ComponentModel.Win32Exception
             or InvalidOperationException or FileNotFoundException)
         {
+            process.Dispose();
             return null;
         }
 
@@ -228,6 +232,7 @@ public sealed class ChildTransport : IEngineTransport
                 try { process.Kill(entireProcessTree: true); }
                 catch (InvalidOperationException) { }
             }
+            finally { process.Dispose(); }
         });
     }
 }

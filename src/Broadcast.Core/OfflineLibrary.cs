@@ -75,7 +75,8 @@ public sealed class OfflineLibrary
         if (!online) return OfflineRules.Offline;
         var existing = Copy(r.Id);
         if (existing == null && Full) return OfflineRules.Limit;
-        if (unsentRemoves.Remove(r.Id)) PersistRemoves();
+        var unsent = unsentRemoves.Remove(r.Id);
+        if (unsent) PersistRemoves();
         var at = epoch;
         asking.Add(r.Id);
         OfflinePass pass;
@@ -88,6 +89,7 @@ public sealed class OfflineLibrary
                 unsentRemoves.Add(r.Id);
                 PersistRemoves();
             }
+            else if (at == epoch && unsent) { unsentRemoves.Add(r.Id); PersistRemoves(); }
             return OfflineRules.PassNotice(OfflineRules.PassError(ex));
         }
         finally { asking.Remove(r.Id); }
@@ -361,7 +363,7 @@ public sealed class OfflineLibrary
         try
         {
             await api.SavePosition(recordingId, seconds);
-            if (Copy(recordingId) is { } latest) Put(latest with { PositionUnsent = false });
+            if (Copy(recordingId) is { } latest && latest.PositionSeconds == seconds) Put(latest with { PositionUnsent = false });
         }
         catch (Exception) { }
     }
