@@ -133,7 +133,7 @@ internal sealed class FlyoutWindow : Window
         ticker.Interval = TimeSpan.FromSeconds(15);
         ticker.Tick += (_, _) =>
         {
-            if (AppWindow.IsVisible && model.Page == PanelPage.Home && (model.Current != null || model.RecordingNow.Count > 0))
+            if (AppWindow.IsVisible && model.Page == PanelPage.Home && (model.Current != null || model.UpNext.Count > 0))
                 Render();
         };
         ticker.Start();

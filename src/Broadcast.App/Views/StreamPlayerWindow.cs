@@ -411,7 +411,9 @@ internal sealed class StreamPlayerWindow : AppWindowBase
         fade.Stop();
 
         element.SetMediaPlayer(null);
+        var wrapper = player?.Source as IDisposable;
         player?.Dispose();
+        wrapper?.Dispose();
         player = null;
         source?.Dispose();
         source = null;

@@ -75,7 +75,8 @@ internal static class WindowTools
     /// 12px off the bottom-right corner of the given display's work area.
     public static void Corner(Microsoft.UI.Xaml.Window w, DisplayArea area, double width, double height)
     {
-        double scale = Scale(w);
+        double scale = Native.GetDpiForMonitor(Microsoft.UI.Win32Interop.GetMonitorFromDisplayId(area.DisplayId), 0, out var dpi, out _) == 0
+            && dpi > 0 ? dpi / 96d : Scale(w);
         var work = area.WorkArea;
         int pw = (int)Math.Round(width * scale);
         int ph = (int)Math.Round(Math.Min(height * scale, work.Height));
